@@ -1,0 +1,13 @@
+using ActDataModels.Models;
+
+namespace QualaRen.Models
+{
+	/// <summary>
+	/// Adds the closed-answer check and a sort time to the shared survey question.
+	/// </summary>
+	public class ClientSurveyQuestion : SurveyQuestion
+	{
+		public WorkCallAnswerCheck AnswerCheck { get; set; }
+		public DateTime SurveyTimeForSorting { get; set; }
+	}
+}
