@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace ActDataModels.Models
 {
-    public record User : UserDto
+    public class User : UserDto
     {
         /// <summary>
         /// Tenant key, separate from the Tenants collection.

@@ -4,7 +4,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace ActDataModels.Models
 {
-    public record UserDto : CommonRow
+    public class UserDto : CommonRow
     {
         public int Id { get; set; }
         public string? DisplayName { get; set; }

@@ -20,7 +20,7 @@ public partial class FlyoutHeaderControl : StackLayout
 		{
 			// Assigning Text directly replaces the XAML binding, so the label keeps this split
 			// role name.
-			lblRole.Text = App.user.Role.ToString().SplitCamelCase();
+			lblRole.Text = App.user.Role.Name.SplitCamelCase();
 		}
 	}
 }

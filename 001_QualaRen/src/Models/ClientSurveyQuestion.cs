@@ -5,7 +5,7 @@ namespace QualaRen.Models
 	/// <summary>
 	/// Adds the closed-answer check and a sort time to the shared survey question.
 	/// </summary>
-	public class ClientSurveyQuestion : SurveyQuestion
+	public record ClientSurveyQuestion : SurveyQuestion
 	{
 		public WorkCallAnswerCheck AnswerCheck { get; set; }
 		public DateTime SurveyTimeForSorting { get; set; }

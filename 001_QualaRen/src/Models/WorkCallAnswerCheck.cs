@@ -17,11 +17,11 @@ public class WorkCallAnswerCheck
 	public bool IsMyWorkCallNotSelected => !IsMyWorkCallSelected;
 	
 	/// <summary>
-	/// Only MultiChoiceQuantityAnswers questions are checked; other types leave every flag false.
+	/// Only WorkCall questions are checked; other types leave every flag false.
 	/// </summary>
 	internal void CheckWorkCall(SurveyQuestion surveyQuestion)
 	{
-		if (surveyQuestion.Type == SurveyType.MultiChoiceQuantityAnswers)
+		if (surveyQuestion.Type == SurveyType.WorkCall)
 		{
 			// Answers without a quantity have no limit and never close the survey.
 			SurveyQuantityAnswers = surveyQuestion.QuantityAnswers?.Where(x => x.Quantity.HasValue).ToList();

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using QualaRen.Models.Mission;
 using QualaRen.Services.Endpoints;
-using QualaRen.ViewModels.Missions.CrewMember;
 using System.Net.Http.Headers;
 
 namespace QualaRen.Services
@@ -35,7 +33,7 @@ namespace QualaRen.Services
         public APIService()
         {
             this.httpHandler = new HttpsClientHandlerService();
-            httpClient = new HttpClient();
+            httpClient = new HttpClient(httpHandler.GetPlatformMessageHandler());
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
+#if ANDROID
 using Android.Runtime;
 using Javax.Net.Ssl;
+#endif
 
 namespace QualaRen.Services
 {
@@ -7,6 +9,9 @@ namespace QualaRen.Services
     {
         public HttpMessageHandler GetPlatformMessageHandler()
         {
+#if !ANDROID
+            return new HttpClientHandler();
+#else
             var handler = new CustomAndroidMessageHandler();
             handler.ServerCertificateCustomValidationCallback =
                 (message, cert, chain, errors) =>
@@ -16,7 +21,9 @@ namespace QualaRen.Services
                     return errors == System.Net.Security.SslPolicyErrors.None;
                 };
             return handler;
+#endif
         }
+#if ANDROID
 
         internal sealed class CustomAndroidMessageHandler : Xamarin.Android.Net.AndroidMessageHandler
         {
@@ -46,5 +53,6 @@ namespace QualaRen.Services
                 }
             }
         }
+#endif
     }
 }

@@ -1,6 +1,8 @@
+#if ANDROID
 using Android.App;
 using Android.Content;
 using Android.Media;
+#endif
 using QualaRen.Services;
 using QualaRen.ViewModels;
 using System.Diagnostics;
@@ -43,6 +45,7 @@ public partial class SettingsPage : ContentPage
             }
         }
 
+#if ANDROID
         // Android
         if (OperatingSystem.IsOSPlatformVersionAtLeast("android", 26))
         {
@@ -92,8 +95,10 @@ public partial class SettingsPage : ContentPage
             }
         }
 
+#endif
     }
 
+#if ANDROID
     internal async Task CheckSoundFilesAreInstalled(bool useOverWrite = false)
     {
         var directory = "";
@@ -210,6 +215,7 @@ public partial class SettingsPage : ContentPage
         }
         catch (Exception) { }
     }
+#endif
 
     async Task CheckPermissions()
     {

@@ -21,6 +21,17 @@ public partial class SurveyPage : ContentPage
 
 
     /// <summary>
+    /// An answer option's button sends that option as the user's answer.
+    /// </summary>
+    private async void AnswerButtonClicked(object sender, EventArgs e)
+    {
+        if (sender is Button { BindingContext: SurveyAnswerDto answer } && BindingContext is SurveyViewModel viewModel)
+        {
+            await viewModel.AnswerButtonClickedCommand.ExecuteAsync(answer);
+        }
+    }
+
+    /// <summary>
     /// Clears only a pending "Survey" request, so one set while the page was visible is not acted
     /// on at the next appearance; other targets stay for their own screens.
     /// </summary>

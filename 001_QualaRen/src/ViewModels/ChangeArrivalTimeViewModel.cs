@@ -139,8 +139,6 @@ namespace QualaRen.ViewModels
                     return;
                 }
 
-                var route = JsonConvert.DeserializeObject<Azure.Maps.Routing.Models.RouteDirections>(responseString);
-
                 var summary = JsonConvert.DeserializeObject<RouteDirectionsSummaryDto>(responseString);
                 // Only the first route is used; fractional minutes are truncated, e.g. 12.8
                 // becomes 12.

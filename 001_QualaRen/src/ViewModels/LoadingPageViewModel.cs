@@ -3,7 +3,7 @@ using MAUI.MSALClient;
 using QualaRen.Models;
 using QualaRen.Resources.Languages;
 using QualaRen.Services;
-using QualaRen.Views;
+using QualaRen.View;
 using Newtonsoft.Json;
 
 namespace QualaRen.ViewModels

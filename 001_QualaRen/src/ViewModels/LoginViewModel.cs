@@ -1,18 +1,17 @@
 using ActDataModels.Models;
-using ActDataModels.TalentLinkDataModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QualaRen.Controls;
-using QualaRen.Driving;
 using QualaRen.Models;
-using QualaRen.Notificatons;
 using QualaRen.Resources.Languages;
 using QualaRen.Services;
-using QualaRen.Views;
+using QualaRen.View;
 using Microsoft.Identity.Client;
 using Newtonsoft.Json;
 using System.Net.Http.Json;
-using static QualaRen.Views.MainPage;
+using MAUI.MSALClient;
+using QualaRen.Helpers;
+using static QualaRen.View.MainPage;
 
 namespace QualaRen.ViewModels;
 
@@ -45,8 +44,97 @@ public partial class LoginViewModel : BaseViewModel
         _flyoutHeaderControl = flyoutHeaderControl;
     }
 
+    /// <summary>
+    /// Signs in (silently for a stored user, otherwise through the sign-in page), loads the user's
+    /// info, role and crew member from the API into App.user, and opens the role's menu and first
+    /// page. Returns false when the user can't be signed in.
+    /// </summary>
+    [RelayCommand]
+    public async Task<bool> Login(UserInfo storedUser)
+    {
+        if (IsBusy)
+            return false;
+        IsBusy = true;
+        try
+        {
+            if (connectivity.NetworkAccess != NetworkAccess.Internet)
+            {
+                await Shell.Current.DisplayAlert(Strings.Problem, Strings.ProblemInternet, "OK");
+                return false;
+            }
+            try
+            {
+                await PublicClientSingleton.Instance.AcquireTokenSilentAsync();
+            }
+            catch (MsalUiRequiredException) when (storedUser == null)
+            {
+                await PublicClientSingleton.Instance.AcquireTokenInteractiveAsync();
+            }
+            AuthenticationResult auth = PublicClientSingleton.Instance.MSALClientHelper.AuthResult;
+
+            MyVeryOwnInfo info = await apiService.UserEndpoint.GetMyVeryOwnInfoAsync();
+            List<string> roles = await apiService.RolesEndpoint.GetUserRoles();
+            KeyValuePair<string, string> role = new[] { UserInfo.crewRole, UserInfo.staffRole, UserInfo.unitRole }
+                .FirstOrDefault(r => roles?.Contains(r.Value) == true);
+            if (role.Value == null)
+            {
+                await Shell.Current.DisplayAlert(Strings.Problem, Strings.YouDoNotHaveRoleForThisApplicationContactSupport, "OK");
+                return false;
+            }
+            if (info?.crewMemberId == null || !info.crewMemberId.Any())
+            {
+                await Shell.Current.DisplayAlert(Strings.Problem, Strings.UserinfoNotFoundContactSupport, "OK");
+                return false;
+            }
+            CrewMember crewMember = await apiService.CrewMemberEndpoint.GetCrewMemberAsync(info.crewMemberId.First());
+
+            App.user = new UserInfo
+            {
+                Username = info.user?.UserPrincipalName ?? auth.Account.Username,
+                Name = info.user?.DisplayName ?? crewMember.Name,
+                Description = info.user?.Email,
+                OrganizationIDs = info.organizationId ?? new List<int>(),
+                Role = new Role { Name = role.Key },
+                RoleKeyValue = role.Value,
+                UserObject = crewMember,
+                TenantID = auth.TenantId,
+                AuthenticationExpiresLocal = auth.ExpiresOn.LocalDateTime
+            };
+            await apiService.ConfigEndpoint.GetConfigByOrganizationID(App.user.OrganizationIDs.FirstOrDefault());
+            ServiceHelper.GetService<SettingsViewModel>().SelectedUserRole = role.Value;
+            // Setting the crew member stores App.user in the "user" preference for the next start.
+            mainPageViewModel.CrewMember = crewMember;
+            mainPageViewModel.StartUITimer();
+            await App.AddFlyoutMenusDetails();
+#if ANDROID
+            if (role.Value == UserInfo.unitRole.Value)
+                MainActivity.StartBackgroundServices();
+            else if (role.Value == UserInfo.crewRole.Value)
+                MainActivity.StartArriveEstimationService();
+#endif
+            await App.LogInfo($"Kirjautuminen: {App.user.Username} ({role.Value})");
+            return true;
+        }
+        catch (MsalException ex)
+        {
+            await App.LogException(ex, Strings.Problem, Strings.ProblemLoggingInTryAgainContactSupport);
+            return false;
+        }
+        catch (HttpRequestException ex)
+        {
+            await App.LogException(ex, Strings.Problem, ex.StatusCode == System.Net.HttpStatusCode.Unauthorized
+                ? Strings.UnauthorizedContactSupport : Strings.CantConnectToServerTryAgainContactSupport);
+            return false;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     public async Task<bool> CheckDoNotDisturbBypass()
     {
+#if ANDROID
         Android.App.Activity instance = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
         Android.App.NotificationManager notificationManager = (Android.App.NotificationManager)instance.GetSystemService(Android.Content.Context.NotificationService);
         // Without this access, alerts cannot bypass Do Not Disturb. The prompt appears only while
@@ -66,6 +154,9 @@ public partial class LoginViewModel : BaseViewModel
         // Starting the settings screen returns at once, so this reads the access state before the
         // user can change it. A grant made there only shows up on a later call.
         return notificationManager.IsNotificationPolicyAccessGranted;
+#else
+        return false;
+#endif
     }
     
     async Task GoToMainPageAsync(CrewMember crewMember)

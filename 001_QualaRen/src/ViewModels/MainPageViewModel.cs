@@ -3,13 +3,11 @@ using ActDataModels.Models;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using Microsoft.Identity.Client;
-using QualaRen.MAUI.MSALClient;
-using QualaRen.CustomControls;
+using MAUI.MSALClient;
 using QualaRen.Models;
 using Newtonsoft.Json;
 using System.Diagnostics;
 using System.Net;
-using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using QualaRen.Converters;
 using QualaRen.Helpers;
@@ -17,7 +15,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Resources;
 using System.Timers;
 using QualaRen.Resources.Languages;
-using ActDataModels;
 using Timer = System.Timers.Timer;
 
 
@@ -1666,8 +1663,7 @@ namespace QualaRen.ViewModels
             {
                 if (connectivity.NetworkAccess == Microsoft.Maui.Networking.NetworkAccess.Internet)
                 {
-                    if (Microsoft.Maui.Storage.Preferences.ContainsKey("ApiBaseAddress")
-                        && !string.IsNullOrEmpty(Microsoft.Maui.Storage.Preferences.Get("ApiBaseAddress", null)))
+                    if (!string.IsNullOrEmpty(App.APIBaseAddress))
                     {
                         if (!this.IsSignalRConnected)
                         {
@@ -1691,9 +1687,8 @@ namespace QualaRen.ViewModels
                             {
                                 if (this.settingsViewModel.IsUnavailableInUse)
                                 {
-                                    var unavailables = this.settingsViewModel.UnavailableTimes;
-                                    var res = await this.apiService.ScheduleEndpoint.ChangeUnavailableToCrewMemberAsync(this.settingsViewModel.UnavailableTimeStartDate,
-                                        this.settingsViewModel.UnavailableTimeEndDate, unavailables);
+                                    await this.settingsViewModel.UpdateUnavailableSchedule();
+                                    var res = this.settingsViewModel.IsUnavailable;
                                     if (res)
                                     {
                                         this.MyStations = await this.GetMyStationsAsync(myVeryOwnInfo.stationIds);
@@ -1706,7 +1701,7 @@ namespace QualaRen.ViewModels
                                 }
                                 else
                                 {
-                                    await this.apiService.ScheduleEndpoint.RemoveUnavailableOfCrewMemberAsync();
+                                    await this.settingsViewModel.UpdateUnavailableSchedule();
                                     this.MyStations = await this.GetMyStationsAsync(myVeryOwnInfo.stationIds);
                                     await this.GetMyEnrollment();
                                 }

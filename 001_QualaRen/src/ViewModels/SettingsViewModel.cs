@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using CommunityToolkit.Maui.Extensions;
 using QualaRen.Helpers;
 using QualaRen.Resources.Languages;
@@ -8,13 +7,17 @@ using System.Globalization;
 using System.Net.Http.Json;
 using ActDataModels.Models;
 using static Microsoft.Maui.ApplicationModel.Permissions;
+#if ANDROID
 using Android.Provider;
 using Microsoft.Maui.ApplicationModel;
 using Android.App;
 using Android.Content;
+#endif
 using OperatingSystem = System.OperatingSystem;
 using Microsoft.Maui.Storage;
+#if ANDROID
 using Android.OS;
+#endif
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.Media;
@@ -73,6 +76,10 @@ namespace QualaRen.ViewModels
         private string notificationSoundForCriticalSurvey;
 
         private UnavailableScheduleCrewMemberDto UnavailableSchedule;
+        /// <summary>
+        /// The unavailability last saved to the server (IsUnavailableInUse is the setting).
+        /// </summary>
+        public bool IsUnavailable { get; private set; }
 
         public SettingsViewModel(IConnectivity connectivity, APIService apiService)
         {   
@@ -219,6 +226,7 @@ namespace QualaRen.ViewModels
             {
                 await Shell.Current.DisplayAlert(Strings.Unavailable, Strings.UnavailableSettingDescription, "OK");
             }
+#if ANDROID
             else if (infoKey == "NotificationForCriticalMissionCanBypassDND" || infoKey == "NotificationForCriticalSurveyCanBypassDND")
             {
                 Activity instance = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
@@ -257,6 +265,7 @@ namespace QualaRen.ViewModels
                     await Shell.Current.DisplayAlert(Strings.Problem, Strings.PermissionTextForBypassDoNotDisturb, "OK");
                 }
             }
+#endif
         }
         /// <summary>
         /// Syncs the unavailability period with the server. It does nothing offline or when the API
@@ -343,6 +352,7 @@ namespace QualaRen.ViewModels
                             this.UnavailableSchedule.Schedule.Id = 0;
                         }
                     }
+                    IsUnavailable = IsUnavailableInUse;
                 }
             }
             catch (Exception ex)
@@ -441,6 +451,7 @@ namespace QualaRen.ViewModels
                         objNsLayout.BackgroundColor = Microsoft.Maui.Graphics.Colors.Transparent;
                     }
                 }
+#if ANDROID
                 if (OperatingSystem.IsAndroidVersionAtLeast(26))
                 {
                     Activity instance = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
@@ -463,6 +474,7 @@ namespace QualaRen.ViewModels
                     // shown instead.
                     AppInfo.Current.ShowSettingsUI();
                 }
+#endif
             }
             catch (Exception ex)
             {

@@ -65,6 +65,12 @@ namespace QualaRen.Resources.Languages {
             }
         }
         
+        internal static string ApiReturnsTooLittleDataMayHappenOnFirstFetch {
+            get {
+                return ResourceManager.GetString("ApiReturnsTooLittleDataMayHappenOnFirstFetch", resourceCulture);
+            }
+        }
+        
         internal static string AppTrackingAuthorizationDenied {
             get {
                 return ResourceManager.GetString("AppTrackingAuthorizationDenied", resourceCulture);

@@ -1,7 +1,4 @@
-using ActDataModels.Helpers;
 using ActDataModels.Models;
-using QualaRen.Interfaces;
-using QualaRen.Models.Requests;
 using Newtonsoft.Json;
 using System.Net;
 using System.Net.Http.Json;

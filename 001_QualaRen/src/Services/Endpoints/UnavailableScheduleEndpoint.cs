@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using ActDataModels.Models;
-using QualaRen.Pages.Crew;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Newtonsoft.Json;
 

@@ -1,0 +1,9 @@
+namespace QualaRen.View;
+
+public partial class MissionItemView : ContentView
+{
+	public MissionItemView()
+	{
+		InitializeComponent();
+	}
+}
