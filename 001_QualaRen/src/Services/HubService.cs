@@ -178,8 +178,8 @@ namespace QualaRen.Services
             {
                 if (App.user.Role.Name.Contains(UserInfo.unitRole.Key))
                 {
-                    // 0 is passed when no station has been saved.
-                    int UnitID = Preferences.Get("MyDefaultStationID", 0);
+                    // -1 is passed when no unit has been chosen.
+                    int UnitID = Preferences.Get("DefaultUnitID", -1);
                     await _connection.InvokeAsync("AddToUnitGroups", UnitID); // sign me up for all of them.
                 }
                 else
