@@ -122,9 +122,13 @@ public static class SignInEndpoints
                 return Results.Content($"<html><body><h1>Sign in</h1>{error}<form method=\"get\">{hidden}<input name=\"username\"/><button type=\"submit\">Sign in</button></form></body></html>", "text/html");
             }
             store.Log("sign-in", username);
-            string code = tokens.NewCode(username, q["code_challenge"]);
-            var redirect = QueryHelpers.AddQueryString(q["redirect_uri"].ToString(), new Dictionary<string, string> { ["code"] = code, ["state"] = q["state"], ["client_info"] = "1" });
-            return Results.Redirect(redirect);
+            var answer = new Dictionary<string, string> { ["code"] = tokens.NewCode(username, q["code_challenge"]), ["state"] = q["state"] };
+            if (q["response_mode"] == "form_post")
+            {
+                var fields = string.Concat(answer.Select(p => $"<input type=\"hidden\" name=\"{p.Key}\" value=\"{WebUtility.HtmlEncode(p.Value)}\"/>"));
+                return Results.Content($"<html><body onload=\"document.forms[0].submit()\"><form method=\"post\" action=\"{WebUtility.HtmlEncode(q["redirect_uri"])}\">{fields}</form></body></html>", "text/html");
+            }
+            return Results.Redirect(QueryHelpers.AddQueryString(q["redirect_uri"].ToString(), answer));
         });
 
         app.MapPost($"/{tenant}/oauth2/v2.0/token", async (HttpRequest r) =>

@@ -1,0 +1,183 @@
+// Stands in for the phone's screen: shows a page as lines of text and finds what a tap or typing
+// reaches. Lists (CollectionView) have no platform to create their items here, so the screen
+// creates them from the list's item template, as the platform would.
+using System.Collections;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using CommunityToolkit.Maui.Views;
+
+namespace PhoneHost;
+
+public static class Screen
+{
+    static readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> itemViews = new();
+
+    public static string Render(Phone phone)
+    {
+        var text = new StringBuilder();
+        var page = phone.Shell?.CurrentPage;
+        var menu = phone.Shell?.FlyoutItems().Select(c => c.Title).ToList() ?? new();
+        text.AppendLine($"=== {page?.Title} ({page?.GetType().Name})");
+        if (menu.Count > 0 && phone.Shell.FlyoutBehavior != FlyoutBehavior.Disabled && Shell.GetFlyoutBehavior(page) != FlyoutBehavior.Disabled)
+            text.AppendLine("menu: " + string.Join(" | ", menu));
+        int n = 0;
+        foreach (var (view, depth) in Visible(page))
+        {
+            string line = Describe(view, ref n);
+            if (!string.IsNullOrWhiteSpace(line))
+                text.AppendLine(new string(' ', Math.Min(depth, 12)) + line);
+        }
+        return text.ToString();
+    }
+
+    static string Describe(Element view, ref int n) => view switch
+    {
+        Button b => $"[{Caption(b.Text, b.FontFamily)}]",
+        RadioButton r => (r.IsChecked ? "(o) " : "( ) ") + r.Content,
+        Switch s => $"[switch {++n}: {(s.IsToggled ? "on" : "off")}]",
+        CheckBox c => $"[checkbox {++n}: {(c.IsChecked ? "x" : " ")}]",
+        Entry e => $"<{e.Placeholder}: {e.Text}>",
+        Picker p => $"picker: [{p.SelectedItem}] of {string.Join(" | ", (p.ItemsSource ?? (IList)p.Items).Cast<object>())}",
+        DatePicker d => $"[date {++n}: {d.Date:dd.MM.yyyy}]",
+        TimePicker t => $"[time {++n}: {t.Time:hh\\:mm}]",
+        Label l => Caption(l.FormattedText?.ToString() ?? l.Text, l.FontFamily),
+        Image { Source: UriImageSource u } => $"[image {u.Uri}]",
+        ActivityIndicator { IsRunning: true } => "(busy)",
+        Expander x => x.IsExpanded ? "v" : ">",
+        _ => null
+    };
+
+    /// <summary>
+    /// Icon-font glyphs are shown by their code point, e.g. "icon:F0450".
+    /// </summary>
+    static string Caption(string text, string font) =>
+        font == "MaterialDesignIcons" && !string.IsNullOrEmpty(text) ? $"icon:{char.ConvertToUtf32(text, 0):X}" : text;
+
+    /// <summary>
+    /// The visible elements of the page in reading order, with their depth.
+    /// </summary>
+    public static IEnumerable<(Element, int)> Visible(Element root, int depth = 0)
+    {
+        if (root == null || root is VisualElement { IsVisible: false })
+            yield break;
+        yield return (root, depth);
+        IEnumerable<Element> children = root switch
+        {
+            ItemsView items => Items(items),
+            IVisualTreeElement tree => tree.GetVisualChildren().OfType<Element>(),
+            _ => []
+        };
+        foreach (var child in children)
+            foreach (var item in Visible(child, depth + 1))
+                yield return item;
+    }
+
+    static IEnumerable<Element> Items(ItemsView list)
+    {
+        var views = itemViews.GetOrCreateValue(list);
+        var source = list.ItemsSource?.Cast<object>().ToList() ?? new();
+        foreach (var item in source)
+        {
+            if (!views.TryGetValue(item, out var view))
+            {
+                view = (View)list.ItemTemplate.CreateContent();
+                view.BindingContext = item;
+                view.Parent = list;
+                views[item] = view;
+            }
+            yield return view;
+        }
+        if (source.Count == 0 && list.EmptyView is string empty)
+            yield return new Label { Text = empty };
+    }
+
+    static List<Element> All(Page page) => Visible(page).Select(v => v.Item1).ToList();
+
+    static bool Matches(string shown, string text) => shown != null && (shown == text || shown.Contains(text, StringComparison.CurrentCultureIgnoreCase));
+
+    public static bool Tap(Page page, string text)
+    {
+        var all = All(page);
+        int n = 0;
+        foreach (var element in all.Where(e => Describe(e, ref n) != null).OrderBy(e => e is Button or RadioButton ? 0 : 1))
+        {
+            int k = 0;
+            string shown = Describe(element, ref k);
+            switch (element)
+            {
+                case Button b when Matches(Caption(b.Text, b.FontFamily), text) && b.IsEnabled:
+                    ((IButtonController)b).SendClicked();
+                    return true;
+                case RadioButton r when Matches(r.Content?.ToString(), text):
+                    r.IsChecked = true;
+                    return true;
+            }
+        }
+        n = 0;
+        foreach (var element in all)
+        {
+            string shown = Describe(element, ref n);
+            if (element is Switch s && shown.StartsWith($"[switch {text.Replace("switch", "").Trim()}:"))
+            {
+                s.IsToggled = !s.IsToggled;
+                return true;
+            }
+            if (element is Label l && Matches(shown, text) && Tappable(l) is var (target, tap) && target != null)
+            {
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
+                    .Invoke(tap, [target, null]);
+                return true;
+            }
+        }
+        return false;
+    }
+
+    static (View, TapGestureRecognizer) Tappable(Element element)
+    {
+        for (var e = element; e != null; e = e.Parent)
+            if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
+                return (v, tap);
+        return (null, null);
+    }
+
+    /// <summary>
+    /// Types into an entry (by its placeholder or text), or sets a date or time ("date 1", "time 2").
+    /// </summary>
+    public static bool Type(Page page, string field, string value)
+    {
+        int n = 0;
+        foreach (var element in All(page))
+        {
+            string shown = Describe(element, ref n);
+            switch (element)
+            {
+                case Entry e when Matches(e.Placeholder, field) || Matches(e.Text, field):
+                    e.Text = value;
+                    return true;
+                case DatePicker d when shown.StartsWith($"[{field}:"):
+                    d.Date = DateTime.Parse(value);
+                    return true;
+                case TimePicker t when shown.StartsWith($"[{field}:"):
+                    t.Time = TimeSpan.Parse(value);
+                    return true;
+            }
+        }
+        return false;
+    }
+
+    public static bool Pick(Page page, string item)
+    {
+        foreach (var picker in All(page).OfType<Picker>())
+        {
+            var items = (picker.ItemsSource ?? (IList)picker.Items).Cast<object>().ToList();
+            int index = items.FindIndex(i => Matches(i?.ToString(), item));
+            if (index >= 0)
+            {
+                picker.SelectedIndex = index;
+                return true;
+            }
+        }
+        return false;
+    }
+}
