@@ -1,0 +1,106 @@
+using System.Diagnostics;
+using System.Reflection;
+using MAUI.MSALClient;
+using PhoneHost;
+using QualaRen.ViewModels;
+using Xunit;
+
+namespace QualaRen.Tests;
+
+/// <summary>
+/// A fresh stubs/ActApi for each test class, on the address the app's appsettings.json names.
+/// </summary>
+public sealed class Backend : IDisposable
+{
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+    readonly Process process;
+
+    public Backend()
+    {
+        string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".aspnet/dev-certs/trust");
+        if (Environment.GetEnvironmentVariable("SSL_CERT_DIR") == null)
+            Environment.SetEnvironmentVariable("SSL_CERT_DIR", trust + ":/usr/lib/ssl/certs");
+        string dll = Path.Combine(Root, "stubs/ActApi/bin", new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent!.Name, "net10.0/ActApi.dll");
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\"") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        process.OutputDataReceived += (_, e) => { lock (Log) Log.Add(e.Data ?? ""); };
+        process.BeginOutputReadLine();
+        using var http = new HttpClient();
+        for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(200))
+        {
+            try { if (http.GetAsync("https://localhost:7138/Ping").Result.IsSuccessStatusCode) return; }
+            catch (AggregateException) { }
+        }
+        throw new InvalidOperationException("stubs/ActApi did not start");
+    }
+
+    public List<string> Log { get; } = new();
+
+    public void Dispose()
+    {
+        process.Kill(true);
+        process.WaitForExit();
+    }
+}
+
+[CollectionDefinition("app", DisableParallelization = true)]
+public class AppCollection { }
+
+/// <summary>
+/// The app started in stubs/PhoneHost for one user, with a phone data folder of its own.
+/// </summary>
+public sealed class AppSession : IDisposable
+{
+    public Phone Phone { get; }
+    public string Folder { get; }
+
+    AppSession(Phone phone, string folder) => (Phone, Folder) = (phone, folder);
+
+    public static AppSession Start(string user, string folder = null)
+    {
+        folder ??= Directory.CreateTempSubdirectory("qualaren-phone-").FullName;
+        QualaRen.App.user = null;
+        // One sign-in client serves the process; a new phone gets its own token cache file.
+        var helper = PublicClientSingleton.Instance.MSALClientHelper;
+        typeof(MSALClientHelper).GetProperty(nameof(MSALClientHelper.PublicClientApplication))!.SetValue(helper, null);
+        typeof(MSALClientHelper).GetProperty(nameof(MSALClientHelper.AuthResult))!.SetValue(helper, null);
+        return new AppSession(Phone.Start(folder, user), folder);
+    }
+
+    public T Get<T>() => Phone.MauiApp.Services.GetRequiredService<T>();
+
+    public Task<T> OnUI<T>(Func<Task<T>> func) => Phone.UI.Run(func);
+
+    public async Task SignIn()
+    {
+        Assert.True(await Phone.WaitFor("[Kirjaudu]"), Phone.Show());
+        Assert.True(await Phone.Tap("Kirjaudu"));
+        Assert.True(await Phone.WaitFor("menu:"), Phone.Show());
+    }
+
+    /// <summary>
+    /// Waits until the condition holds, or fails with the screen.
+    /// </summary>
+    public async Task Until(Func<bool> condition, int seconds = 20)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; await Task.Delay(200))
+            if (await Phone.UI.Run(() => Task.FromResult(condition())))
+                return;
+        Assert.Fail("Timed out; the screen shows:\n" + Phone.Show());
+    }
+
+    /// <summary>
+    /// Ends the app as closing it on the phone would: its timers and hub connection stop.
+    /// </summary>
+    public void Dispose()
+    {
+        static void StopTimers(object owner)
+        {
+            foreach (var field in owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(System.Timers.Timer)))
+                (field.GetValue(owner) as System.Timers.Timer)?.Stop();
+        }
+        StopTimers(Get<MainPageViewModel>());
+        StopTimers(Get<SurveyViewModel>());
+        Get<QualaRen.Services.HubService>().DisconnectToSignalR().Wait(5000);
+        Phone.Stop();
+    }
+}
