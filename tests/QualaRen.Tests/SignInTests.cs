@@ -24,4 +24,48 @@ public class SignInTests(Backend backend) : IClassFixture<Backend>
         Assert.Single(app.Phone.Launcher.Opened);
         await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("Kirjautuminen: crew1 (CREW)")));
     }
+
+    [Fact]
+    public async Task Restart_WithTheStoredUser_SignsInAgainWithoutTheBrowser()
+    {
+        string folder;
+        using (var first = AppSession.Start("crew1"))
+        {
+            await first.SignIn();
+            folder = first.Folder;
+        }
+        using var app = AppSession.Start("crew1", folder);
+        Assert.True(await app.Phone.WaitFor("menu: Tehtävät"), app.Phone.Show());
+        Assert.Empty(app.Phone.Launcher.Opened);
+        Assert.Equal("CREW", QualaRen.App.user.RoleKeyValue);
+    }
+
+    [Fact]
+    public async Task SignOut_FromTheUserPage_ReturnsToLoginPage_AndTheNextStartToo()
+    {
+        string folder;
+        using (var app = AppSession.Start("crew1"))
+        {
+            await app.SignIn();
+            folder = app.Folder;
+            Assert.True(await app.Phone.Menu("Käyttäjä"));
+            Assert.True(await app.Phone.WaitFor("Matti Virtanen"), app.Phone.Show());
+            Assert.True(await app.Phone.Tap("Kirjaudu ulos"));
+            Assert.True(await app.Phone.WaitFor("Kirjaudu sisään jatkaaksesi"), app.Phone.Show());
+            await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("logout: crew1")));
+        }
+        using var restarted = AppSession.Start("crew1", folder);
+        Assert.True(await restarted.Phone.WaitFor("Kirjaudu sisään jatkaaksesi"), restarted.Phone.Show());
+    }
+
+    [Theory]
+    [InlineData("staff1", "menu: Kyselyt | Asetukset | Käyttäjä", "STAFF")]
+    [InlineData("unit1", "menu: Tehtävät | Valitse yksikkö | Asetukset | Käyttäjä", "UNIT")]
+    public async Task EachRole_GetsItsOwnMenu(string user, string menu, string role)
+    {
+        using var app = AppSession.Start(user);
+        await app.SignIn();
+        Assert.Contains(menu, app.Phone.Show());
+        Assert.Equal(role, QualaRen.App.user.RoleKeyValue);
+    }
 }
