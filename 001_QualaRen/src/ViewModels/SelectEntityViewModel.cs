@@ -15,6 +15,7 @@ namespace QualaRen.ViewModels
 	{
 		private readonly APIService apiService;
 		private readonly MainPageViewModel mainPageViewModel;
+		private readonly HubService hubService;
 		private List<Entity> entities = new();
 
 		[ObservableProperty]
@@ -26,10 +27,11 @@ namespace QualaRen.ViewModels
 		[ObservableProperty]
 		private string selectedUnit;
 
-		public SelectEntityViewModel(APIService apiService, MainPageViewModel mainPageViewModel)
+		public SelectEntityViewModel(APIService apiService, MainPageViewModel mainPageViewModel, HubService hubService)
 		{
 			this.apiService = apiService;
 			this.mainPageViewModel = mainPageViewModel;
+			this.hubService = hubService;
 		}
 
 		/// <summary>
@@ -66,6 +68,8 @@ namespace QualaRen.ViewModels
 			apiService.EntityEndpoint.MyEntity = entity;
 			mainPageViewModel.MyEntity = entity;
 			CurrentEntity = entity.Name;
+			// The hub joins the unit's group, so the unit's new missions arrive live.
+			await hubService.RegisterToGroup();
 			await Shell.Current.GoToAsync("//MainPage");
 		}
 
