@@ -20,17 +20,23 @@ public sealed class Backend : IDisposable
         string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".aspnet/dev-certs/trust");
         if (Environment.GetEnvironmentVariable("SSL_CERT_DIR") == null)
             Environment.SetEnvironmentVariable("SSL_CERT_DIR", trust + ":/usr/lib/ssl/certs");
+        if (Ping())
+            throw new InvalidOperationException("Something already serves https://localhost:7138: stop it, the tests start their own stubs/ActApi");
         string dll = Path.Combine(Root, "stubs/ActApi/bin", new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent!.Name, "net10.0/ActApi.dll");
         process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\"") { RedirectStandardOutput = true, RedirectStandardError = true })!;
         process.OutputDataReceived += (_, e) => { lock (Log) Log.Add(e.Data ?? ""); };
         process.BeginOutputReadLine();
-        using var http = new HttpClient();
         for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(200))
-        {
-            try { if (http.GetAsync("https://localhost:7138/Ping").Result.IsSuccessStatusCode) return; }
-            catch (AggregateException) { }
-        }
+            if (Ping())
+                return;
         throw new InvalidOperationException("stubs/ActApi did not start");
+    }
+
+    static bool Ping()
+    {
+        using var http = new HttpClient();
+        try { return http.GetAsync("https://localhost:7138/Ping").Result.IsSuccessStatusCode; }
+        catch (AggregateException) { return false; }
     }
 
     public List<string> Log { get; } = new();

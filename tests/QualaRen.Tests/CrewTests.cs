@@ -1,4 +1,6 @@
+using System.Net;
 using ActDataModels.Models;
+using QualaRen.Services;
 using QualaRen.ViewModels;
 using Xunit;
 
@@ -12,22 +14,108 @@ public class CrewTests : IClassFixture<Backend>
 {
     static QualaRen.Models.Station Station(MainPageViewModel vm, int id) => vm.MyStations.FirstOrDefault(s => s.Id == id);
 
-    [Fact]
-    public async Task Enrolling_ComingCountsOnTheWay_AndAnotherUsersEnrolmentArrivesLive()
+    static async Task<(AppSession, MainPageViewModel)> SignedIn(string user)
     {
-        using var app = AppSession.Start("crew1");
+        var app = AppSession.Start(user);
         await app.SignIn();
         var vm = app.Get<MainPageViewModel>();
         await app.Until(() => Station(vm, 10)?.EnrollmentNumbers != null && vm.Missions.Count == 2);
+        return (app, vm);
+    }
 
+    [Fact]
+    public async Task MainPage_ShowsMissionsOfTheStations_AndTheStationsWithNamesAndSkills()
+    {
+        using var crew2 = await Api.SignIn("crew2");
+        await crew2.Post("/Enrollment", new EnrollmentDto { GroupId = 10, Status = "Ilmoittauduin saapuvaksi", StatusConst = "ONTHEWAY", EstimatedArriveTime = DateTime.UtcNow.AddMinutes(7), ClientSendTime = DateTime.UtcNow });
+        var (app, vm) = await SignedIn("crew1");
+        using var _ = app;
+        Assert.True(await app.Phone.Tap("Matkalla"));
+        string screen = app.Phone.Show();
+        Assert.Contains("Keskusasema", screen);
+        Assert.Contains("Rakennuspalo: keskisuuri", screen);
+        Assert.Contains("Pohjoinen asema", screen);
+        Assert.Contains($"Liisa Korhonen (EA) {DateTime.Now.AddMinutes(7):HH:mm}", screen);
+    }
+
+    [Fact]
+    public async Task Enrolling_ComingAndDeclining_ChangesTheNumbers_AndAnotherUsersEnrolmentArrivesLive()
+    {
+        var (app, vm) = await SignedIn("crew1");
+        using var _ = app;
         Assert.True(await app.Phone.Tap("Tulen"));
         await app.Until(() => vm.EnrollmentInfo2 == "Olen ilmoittautunut saapuvaksi" && Station(vm, 10).EnrollmentNumbers.OnTheWay == 1);
         Assert.Equal(new[] { "Matti Virtanen" }, Station(vm, 10).EnrollmentNumbers.OnTheWayNames.Select(c => c.Name));
 
         using var crew2 = await Api.SignIn("crew2");
-        var response = await crew2.Post("/Enrollment", new EnrollmentDto { GroupId = 10, Status = "Kieltäydyn", StatusConst = "REJECTED", ClientSendTime = DateTime.UtcNow });
-        Assert.True(response.IsSuccessStatusCode);
-        await app.Until(() => Station(vm, 10).EnrollmentNumbers.Rejected == 1 && Station(vm, 10).EnrollmentNumbers.OnTheWay == 1);
+        Assert.True((await crew2.Post("/Enrollment", new EnrollmentDto { GroupId = 10, Status = "Kieltäydyn", StatusConst = "REJECTED", ClientSendTime = DateTime.UtcNow })).IsSuccessStatusCode);
+        await app.Until(() => Station(vm, 10).EnrollmentNumbers.Rejected == 1);
         Assert.Equal("Liisa Korhonen (EA)", Station(vm, 10).EnrollmentNumbers.RejectedNames.Single());
+
+        Assert.True(await app.Phone.Tap("Kieltäydyn"));
+        await app.Until(() => vm.EnrollmentInfo2 == "Kieltäydyn" && Station(vm, 10).EnrollmentNumbers.Rejected == 2 && Station(vm, 10).EnrollmentNumbers.OnTheWay == 0);
+        Assert.Equal(new[] { "Liisa Korhonen (EA)", "Matti Virtanen (SS, C)" }, Station(vm, 10).EnrollmentNumbers.RejectedNames);
+    }
+
+    [Fact]
+    public async Task NotificationAction_IsSentByTheUITimer()
+    {
+        var (app, vm) = await SignedIn("crew1");
+        using var _ = app;
+        using var crew1 = await Api.SignIn("crew1");
+        Preferences.Set("SendEnrollmentRequestedTime", DateTime.Now);
+        Preferences.Set("SendEnrollment", NotificationEvent.NOTIFICATION_DECLINE_ACTION);
+        await app.Until(() => vm.MyEnrollment?.Status == "Kieltäydyn");
+        var mine = (await crew1.Json("/Enrollment"))[0];
+        Assert.Equal("REJECTED", mine.GetProperty("statusConst").GetString());
+        Assert.Equal(10, mine.GetProperty("groupId").GetInt32());
+    }
+
+    [Fact]
+    public async Task ChangeArrivalTime_MinutesAndRouteEstimate_AreKeptOnConfirm()
+    {
+        var (app, vm) = await SignedIn("crew1");
+        using var _ = app;
+        Assert.True(await app.Phone.Tap("Muuta aikaa"));
+        Assert.True(await app.Phone.WaitFor("Keskusasema"), app.Phone.Show());
+        Assert.True(await app.Phone.Tap("+5min"));
+        Assert.True(await app.Phone.WaitFor("15 min"), app.Phone.Show());
+        Assert.True(await app.Phone.Tap("Laske aika reitin mukaan"));
+        // 1.1 km from the phone's position, by road 1.4 km at 50 km/h.
+        Assert.True(await app.Phone.WaitFor("60.4100, 25.0900, Kerava - Asemakatu 1, Kerava"), app.Phone.Show());
+        Assert.Contains("2 min", app.Phone.Show());
+        Assert.True(await app.Phone.Tap("OK"));
+        await app.Until(() => app.Phone.CurrentPage is QualaRen.View.MainPage && vm.ArrivalTimeMinutes == 2);
+        Assert.Equal(2, Preferences.Get("ArrivalTimeMinutes", 0));
+    }
+
+    [Fact]
+    public async Task ArrivalTimeInThePast_IsRefusedWithTheServersMessage()
+    {
+        var (app, _) = await SignedIn("crew1");
+        using var __ = app;
+        var endpoint = app.Get<APIService>().EnrollmentEndpoint;
+        var insert = (Task<EnrollmentDto>)endpoint.GetType().GetMethod("InsertEnrollment", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(endpoint, [new EnrollmentDto { GroupId = 10, EstimatedArriveTime = DateTime.UtcNow.AddMinutes(-10), Status = "Ilmoittauduin saapuvaksi" }])!;
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => insert);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Equal("Arvioitu saapumisaika on menneisyydessä.", refused.Message);
+    }
+
+    [Fact]
+    public async Task LiveUpdates_UnavailabilityAndDeletions_ChangeTheListsWithoutARefresh()
+    {
+        var (app, vm) = await SignedIn("crew1");
+        using var _ = app;
+        using var crew2 = await Api.SignIn("crew2");
+        var schedule = new UnavailableScheduleCrewMemberDto { Schedule = new Schedule { Name = "Estynyt", StartTimeUTC = DateTime.UtcNow.AddHours(-1), EndTimeUTC = DateTime.UtcNow.AddHours(5) } };
+        var saved = System.Text.Json.JsonDocument.Parse(await (await crew2.Put("/UnavailableSchedule", schedule)).Content.ReadAsStringAsync()).RootElement;
+        await app.Until(() => Station(vm, 10).EnrollmentNumbers.RejectedNames.Contains("Liisa Korhonen (EA) (Estynyt)"));
+
+        await crew2.Delete($"/UnavailableSchedule/{saved.GetProperty("id").GetInt32()}");
+        await app.Until(() => !Station(vm, 10).EnrollmentNumbers.RejectedNames.Any(n => n.StartsWith("Liisa")));
+
+        await crew2.Delete("/Mission/1001");
+        await app.Until(() => vm.Missions.Count == 1);
     }
 }

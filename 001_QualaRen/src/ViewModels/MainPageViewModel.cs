@@ -770,6 +770,7 @@ namespace QualaRen.ViewModels
                         enroll.EstimatedArriveTime = DateTime.UtcNow.AddMinutes(Preferences.Get("ArrivalTimeMinutes", 10));
                         enroll.ClientSendTime = DateTime.UtcNow;
                         enroll.Status = "Ilmoittauduin saapuvaksi";
+                        enroll.StatusConst = "ONTHEWAY";
                         enroll.GroupId = Preferences.Get("MyDefaultStationID", 0);
                         break;
                     case "DECLINE_ACTION":
@@ -778,6 +779,7 @@ namespace QualaRen.ViewModels
                         enroll.EstimatedArriveTime = null;
                         enroll.ClientSendTime = DateTime.UtcNow;
                         enroll.Status = "Kieltäydyn";
+                        enroll.StatusConst = "REJECTED";
                         enroll.GroupId = Preferences.Get("MyDefaultStationID", 0);
                         break;
                     default:
@@ -797,16 +799,25 @@ namespace QualaRen.ViewModels
                     }
                     else
                     {
-                        if (enroll.Id != 0)
+                        // Taken here, not by the caller, as SendEnrollment above takes it itself.
+                        await semaphoreSlim.WaitAsync();
+                        try
                         {
-                            success = await apiservice.EnrollmentEndpoint.UpdateEnrollment(enroll);
+                            if (enroll.Id != 0)
+                            {
+                                success = await apiservice.EnrollmentEndpoint.UpdateEnrollment(enroll);
+                            }
+                            else
+                            {
+                                enroll = await apiservice.EnrollmentEndpoint.InsertEnrollment(enroll);
+                                success = true;
+                            }
+                            viewmodel.MyEnrollment = enroll;
                         }
-                        else
+                        finally
                         {
-                            enroll = await apiservice.EnrollmentEndpoint.InsertEnrollment(enroll);
-                            success = true;
+                            semaphoreSlim.Release();
                         }
-                        viewmodel.MyEnrollment = enroll;
                     }
                 }
                 viewmodel.IsBusy = false;

@@ -191,11 +191,7 @@ public class MainActivity : MauiAppCompatActivity
             APIService apiservice = ServiceHelper.GetService<APIService>();
 
             mainPageViewModel.IsBusy = true;
-            // The shared semaphore keeps this from running alongside other enrollment requests. It
-            // is released only if this call actually acquired it.
-            await MainPageViewModel.semaphoreSlim.WaitAsync();
-            semaphoreAcquired = true;
-
+            // HandleEnrollmentActionRequest takes the shared enrollment semaphore itself.
             await MainPageViewModel.HandleEnrollmentActionRequest(intent.Action, apiservice);
         }
         catch (System.Exception ex)
