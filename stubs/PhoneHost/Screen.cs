@@ -19,7 +19,7 @@ public static class Screen
         var page = phone.Shell?.CurrentPage;
         var menu = phone.Shell?.FlyoutItems().Select(c => c.Title).ToList() ?? new();
         text.AppendLine($"=== {page?.Title} ({page?.GetType().Name})");
-        if (menu.Count > 0 && phone.Shell.FlyoutBehavior != FlyoutBehavior.Disabled && Shell.GetFlyoutBehavior(page) != FlyoutBehavior.Disabled)
+        if (page != null && menu.Count > 0 && phone.Shell.FlyoutBehavior != FlyoutBehavior.Disabled && Shell.GetFlyoutBehavior(page) != FlyoutBehavior.Disabled)
             text.AppendLine("menu: " + string.Join(" | ", menu));
         int n = 0;
         foreach (var (view, depth) in Visible(page))
