@@ -114,7 +114,9 @@ public class Phone
         var content = Shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).FirstOrDefault(c => c.Title == title && c.IsVisible);
         if (content == null || !Shell.FlyoutItems().Contains(content))
             return false;
-        await Shell.GoToAsync("//" + content.Route);
+        // As tapping the flyout entry does.
+        ((IShellController)Shell).OnFlyoutItemSelected(content);
+        await Task.Delay(100);
         return true;
     });
 

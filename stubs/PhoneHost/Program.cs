@@ -1,6 +1,6 @@
 // Stands in for the phone: `dotnet run --project stubs/PhoneHost -- --user crew1` starts the app
 // and shows its screen as text. Commands: tap TEXT, type FIELD = TEXT, pick ITEM, menu TITLE,
-// back, show, quit.
+// back, show, wait SECONDS, quit.
 using System.Globalization;
 using PhoneHost;
 

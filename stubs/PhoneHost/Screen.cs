@@ -21,32 +21,35 @@ public static class Screen
         text.AppendLine($"=== {page?.Title} ({page?.GetType().Name})");
         if (page != null && menu.Count > 0 && phone.Shell.FlyoutBehavior != FlyoutBehavior.Disabled && Shell.GetFlyoutBehavior(page) != FlyoutBehavior.Disabled)
             text.AppendLine("menu: " + string.Join(" | ", menu));
-        int n = 0;
+        var n = new Dictionary<string, int>();
         foreach (var (view, depth) in Visible(page))
         {
-            string line = Describe(view, ref n);
+            string line = Describe(view, n);
             if (!string.IsNullOrWhiteSpace(line))
                 text.AppendLine(new string(' ', Math.Min(depth, 12)) + line);
         }
         return text.ToString();
     }
 
-    static string Describe(Element view, ref int n) => view switch
+    static string Describe(Element view, Dictionary<string, int> n) => view switch
     {
         Button b => $"[{Caption(b.Text, b.FontFamily)}]",
         RadioButton r => (r.IsChecked ? "(o) " : "( ) ") + r.Content,
-        Switch s => $"[switch {++n}: {(s.IsToggled ? "on" : "off")}]",
-        CheckBox c => $"[checkbox {++n}: {(c.IsChecked ? "x" : " ")}]",
+        Switch s => $"[switch {Next(n, "switch")}: {(s.IsToggled ? "on" : "off")}]",
+        CheckBox c => $"[checkbox {Next(n, "checkbox")}: {(c.IsChecked ? "x" : " ")}]",
         Entry e => $"<{e.Placeholder}: {e.Text}>",
         Picker p => $"picker: [{p.SelectedItem}] of {string.Join(" | ", (p.ItemsSource ?? (IList)p.Items).Cast<object>())}",
-        DatePicker d => $"[date {++n}: {d.Date:dd.MM.yyyy}]",
-        TimePicker t => $"[time {++n}: {t.Time:hh\\:mm}]",
+        Stepper st => $"[stepper {Next(n, "stepper")}: {st.Value}]",
+        DatePicker d => $"[date {Next(n, "date")}: {d.Date:dd.MM.yyyy}]",
+        TimePicker t => $"[time {Next(n, "time")}: {t.Time:hh\\:mm}]",
         Label l => Caption(l.FormattedText?.ToString() ?? l.Text, l.FontFamily),
         Image { Source: UriImageSource u } => $"[image {u.Uri}]",
         ActivityIndicator { IsRunning: true } => "(busy)",
         Expander x => x.IsExpanded ? "v" : ">",
         _ => null
     };
+
+    static int Next(Dictionary<string, int> n, string kind) => n[kind] = n.GetValueOrDefault(kind) + 1;
 
     /// <summary>
     /// Icon-font glyphs are shown by their code point, e.g. "icon:F0450".
@@ -99,11 +102,9 @@ public static class Screen
     public static bool Tap(Page page, string text)
     {
         var all = All(page);
-        int n = 0;
-        foreach (var element in all.Where(e => Describe(e, ref n) != null).OrderBy(e => e is Button or RadioButton ? 0 : 1))
+        var n = new Dictionary<string, int>();
+        foreach (var element in all.Where(e => Describe(e, n) != null).OrderBy(e => e is Button or RadioButton ? 0 : 1))
         {
-            int k = 0;
-            string shown = Describe(element, ref k);
             switch (element)
             {
                 case Button b when Matches(Caption(b.Text, b.FontFamily), text) && b.IsEnabled:
@@ -114,10 +115,10 @@ public static class Screen
                     return true;
             }
         }
-        n = 0;
+        n = new Dictionary<string, int>();
         foreach (var element in all)
         {
-            string shown = Describe(element, ref n);
+            string shown = Describe(element, n);
             if (element is Switch s && shown.StartsWith($"[switch {text.Replace("switch", "").Trim()}:"))
             {
                 s.IsToggled = !s.IsToggled;
@@ -142,18 +143,22 @@ public static class Screen
     }
 
     /// <summary>
-    /// Types into an entry (by its placeholder or text), or sets a date or time ("date 1", "time 2").
+    /// Types into an entry (by its placeholder or text), or sets a stepper, date or time ("stepper 2",
+    /// "date 3", "time 4").
     /// </summary>
     public static bool Type(Page page, string field, string value)
     {
-        int n = 0;
+        var n = new Dictionary<string, int>();
         foreach (var element in All(page))
         {
-            string shown = Describe(element, ref n);
+            string shown = Describe(element, n);
             switch (element)
             {
                 case Entry e when Matches(e.Placeholder, field) || Matches(e.Text, field):
                     e.Text = value;
+                    return true;
+                case Stepper st when shown.StartsWith($"[{field}:"):
+                    st.Value = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
                     return true;
                 case DatePicker d when shown.StartsWith($"[{field}:"):
                     d.Date = DateTime.Parse(value);

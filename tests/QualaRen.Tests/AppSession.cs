@@ -95,6 +95,17 @@ public sealed class AppSession : IDisposable
     }
 
     /// <summary>
+    /// Waits until the backend's state satisfies the condition (checked off the UI thread).
+    /// </summary>
+    public async Task UntilServer(Func<Task<bool>> condition, int seconds = 20)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; await Task.Delay(200))
+            if (await condition())
+                return;
+        Assert.Fail("Timed out waiting for the backend; the screen shows:\n" + Phone.Show());
+    }
+
+    /// <summary>
     /// Ends the app as closing it on the phone would: its timers and hub connection stop.
     /// </summary>
     public void Dispose()
@@ -106,7 +117,14 @@ public sealed class AppSession : IDisposable
         }
         StopTimers(Get<MainPageViewModel>());
         StopTimers(Get<SurveyViewModel>());
-        Get<QualaRen.Services.HubService>().DisconnectToSignalR().Wait(5000);
+        var hub = Get<QualaRen.Services.HubService>();
+        hub.DisconnectToSignalR().Wait();
+        foreach (string handlers in new[] { "DataUpdateReceived", "DataDeleteReceived" })
+            typeof(QualaRen.Services.HubService).GetField(handlers, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(hub, null);
+        // The language manager outlives the app in this process; the closed app's pages and view
+        // models stop listening to it.
+        typeof(QualaRen.Helpers.LocalizationResourceManager).GetField("PropertyChanged", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(QualaRen.Helpers.LocalizationResourceManager.Instance, null);
         Phone.Stop();
     }
 }
