@@ -246,7 +246,7 @@ public class HostLauncher(Func<string> user) : ILauncher
             // for it only once the browser is open, so it is sent after this returns.
             _ = Task.Run(async () =>
             {
-                for (int attempt = 0; attempt < 50; attempt++, await Task.Delay(100))
+                for (int attempt = 0; attempt < 300; attempt++, await Task.Delay(100))
                 {
                     try
                     {

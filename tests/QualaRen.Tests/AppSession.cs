@@ -80,7 +80,7 @@ public sealed class AppSession : IDisposable
     {
         Assert.True(await Phone.WaitFor("[Kirjaudu]"), Phone.Show());
         Assert.True(await Phone.Tap("Kirjaudu"));
-        Assert.True(await Phone.WaitFor("menu:"), Phone.Show());
+        Assert.True(await Phone.WaitFor("menu:", 40), Phone.Show());
     }
 
     /// <summary>

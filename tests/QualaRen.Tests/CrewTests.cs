@@ -27,7 +27,8 @@ public class CrewTests : IClassFixture<Backend>
     public async Task MainPage_ShowsMissionsOfTheStations_AndTheStationsWithNamesAndSkills()
     {
         using var crew2 = await Api.SignIn("crew2");
-        await crew2.Post("/Enrollment", new EnrollmentDto { GroupId = 10, Status = "Ilmoittauduin saapuvaksi", StatusConst = "ONTHEWAY", EstimatedArriveTime = DateTime.UtcNow.AddMinutes(7), ClientSendTime = DateTime.UtcNow });
+        var arrival = DateTime.UtcNow.AddMinutes(7);
+        await crew2.Post("/Enrollment", new EnrollmentDto { GroupId = 10, Status = "Ilmoittauduin saapuvaksi", StatusConst = "ONTHEWAY", EstimatedArriveTime = arrival, ClientSendTime = DateTime.UtcNow });
         var (app, vm) = await SignedIn("crew1");
         using var _ = app;
         Assert.True(await app.Phone.Tap("Matkalla"));
@@ -35,7 +36,7 @@ public class CrewTests : IClassFixture<Backend>
         Assert.Contains("Keskusasema", screen);
         Assert.Contains("Rakennuspalo: keskisuuri", screen);
         Assert.Contains("Pohjoinen asema", screen);
-        Assert.Contains($"Liisa Korhonen (EA) {DateTime.Now.AddMinutes(7):HH:mm}", screen);
+        Assert.Contains($"Liisa Korhonen (EA) {arrival.ToLocalTime():HH:mm}", screen);
     }
 
     [Fact]

@@ -23,6 +23,22 @@ public class SignInTests(Backend backend) : IClassFixture<Backend>
         Assert.Equal(new[] { 1 }, QualaRen.App.user.OrganizationIDs);
         Assert.Single(app.Phone.Launcher.Opened);
         await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("Kirjautuminen: crew1 (CREW)")));
+        // The organisation's config replaces the defaults the app starts with.
+        Assert.Equal("10", app.Get<QualaRen.Services.APIService>().ConfigEndpoint.GetConfigValueByName("MauiAppPollIntervalInSeconds"));
+    }
+
+    [Fact]
+    public async Task PushToken_IsRegisteredByTheUITimer_AndErrorsAreLoggedToTheApi()
+    {
+        using var app = AppSession.Start("crew1");
+        Preferences.Set("DeviceToken", "fcm-token-1");
+        Preferences.Set("IsTokenNew", "true");
+        await app.SignIn();
+        await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("device: ") && l.Contains(" CREW unit")));
+        Assert.Equal("false", Preferences.Get("IsTokenNew", ""));
+
+        await QualaRen.App.LogException(new InvalidOperationException("Testivirhe"), "Virhe", "Kokeilu", null);
+        await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("LogDebugString") && l.Contains("Testivirhe")));
     }
 
     [Fact]

@@ -60,7 +60,7 @@ public class MainActivity : MauiAppCompatActivity
             Preferences.Set("NavigateTo", navigateTo);
         }
 
-        Xamarin.Essentials.Platform.Init(this, savedInstanceState);
+        Microsoft.Maui.ApplicationModel.Platform.Init(this, savedInstanceState);
 
         
         //// Pitää vielä ilmoittaa käyttäjän sisääntulon redirect-url joka on eri xamarin native platformeilla
@@ -80,7 +80,7 @@ public class MainActivity : MauiAppCompatActivity
         }
         catch (System.Exception ex)
         {
-            await App.LogException(ex, customMessage: $"Ongelma tunnistautumisessa");
+            await App.LogException(ex, message: $"Ongelma tunnistautumisessa");
         }
         
         CreateNotificationChannel();
@@ -196,7 +196,7 @@ public class MainActivity : MauiAppCompatActivity
         }
         catch (System.Exception ex)
         {
-            await App.LogException(ex, customMessage: $"Ongelma notifikaation kautta ilmoittautumisessa");
+            await App.LogException(ex, message: $"Ongelma notifikaation kautta ilmoittautumisessa");
         }
         finally
         {
@@ -418,10 +418,10 @@ public class MainActivity : MauiAppCompatActivity
 
     public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
     {
-        // Permission results go to Xamarin.Essentials so its pending permission requests complete.
+        // Permission results go to MAUI's Platform so its pending permission requests complete.
         if (OperatingSystem.IsOSPlatformVersionAtLeast("android", 23)) // or minSdkVersion >= 23
         {
-            Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            Microsoft.Maui.ApplicationModel.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }

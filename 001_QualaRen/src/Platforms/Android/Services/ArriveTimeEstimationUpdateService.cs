@@ -29,7 +29,7 @@ namespace QualaRen.Platforms.Android.Services
     /// periodically estimates travel time to the default station and flags an enrollment update
     /// when it differs from the stored estimate.
     /// </summary>
-    [Service]
+    [Service(ForegroundServiceType = global::Android.Content.PM.ForegroundService.TypeLocation)]
     public class ArriveTimeEstimationUpdateService : global::Android.App.Service
     {
 
@@ -297,7 +297,7 @@ namespace QualaRen.Platforms.Android.Services
                                             // the finally block still clears isBusy.
                                             return;
                                         }
-                                        List<ActDataModels.Models.Mission> missionList = apiservice.MissionEndpoint.missionList;
+                                        List<ActDataModels.Models.Mission> missionList = apiservice.MissionEndpoint.missionList.ToList();
                                         if (!missionList.Any())
                                         {
                                             return;

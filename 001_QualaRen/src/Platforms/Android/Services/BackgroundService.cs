@@ -25,7 +25,7 @@ namespace QualaRen.Platforms.Android.Services
     /// The fixed Java name keeps the Android component name stable so the manifest and any intents
     /// can refer to it.
     /// </summary>
-    [Service(Name = "com.pribenia.qualaren.BackgroundService")]
+    [Service(Name = "com.pribenia.qualaren.BackgroundService", ForegroundServiceType = global::Android.Content.PM.ForegroundService.TypeLocation)]
     public class BackgroundService : global::Android.App.Service
     {
 

@@ -49,6 +49,8 @@ public class FirebaseService : FirebaseMessagingService
 				// Notification object reference: https://firebase.google.com/docs/reference/android/com/google/firebase/messaging/RemoteMessage.Notification
 				// notification != null when app in foreground, notification == null when app in background
 				SendNotification(notification, message.Data);
+				// An open main page follows the "NavigateTo" of the message.
+				CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Send(new QualaRen.Models.PushNotificationReceived(notification?.Body ?? message.Data.Values.FirstOrDefault()));
 
 				string logMessage = "Received FCM Notification: ";
 				if (notification != null)

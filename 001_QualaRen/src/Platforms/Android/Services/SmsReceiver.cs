@@ -25,9 +25,9 @@ namespace QualaRen.Services
                 // separate message.
                 foreach (var msg in msgs)
                 {
-                    Console.WriteLine(TAG, " MessageBody " + msg.MessageBody);
-                    Console.WriteLine(TAG, "DisplayOriginatingAddress " + msg.DisplayOriginatingAddress);
-                    Console.WriteLine(TAG, "OriginatingAddress " + msg.OriginatingAddress);
+                    Console.WriteLine(TAG + " MessageBody " + msg.MessageBody);
+                    Console.WriteLine(TAG + " DisplayOriginatingAddress " + msg.DisplayOriginatingAddress);
+                    Console.WriteLine(TAG + " OriginatingAddress " + msg.OriginatingAddress);
                 }
             }
         }
