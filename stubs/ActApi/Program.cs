@@ -324,6 +324,7 @@ app.MapPost("/NotificationRegisteration/UpdateNotificationSounds", (DeviceRegist
             return Results.NotFound();
         (device.NotificationSoundForMissions, device.NotificationSoundForSurveys) = (d.NotificationSoundForMissions, d.NotificationSoundForSurveys);
     }
+    store.Log("sounds", $"{d.InstallationId} missions {d.NotificationSoundForMissions}, surveys {d.NotificationSoundForSurveys}");
     return Results.Ok();
 });
 

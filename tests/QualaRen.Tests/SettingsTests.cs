@@ -51,8 +51,8 @@ public class SettingsTests(Backend backend) : IClassFixture<Backend>
         await app.UntilServer(async () => (await crew1.Get("/UnavailableSchedule")).IsSuccessStatusCode);
         var created = (await crew1.Json("/UnavailableSchedule"))[0];
 
-        var end = DateTime.Today.AddDays(3);
-        Assert.True(await app.Phone.Type("date 2", end.ToString("yyyy-MM-dd")));
+        var end = settings.UnavailableTimeEndDate.Date.AddDays(1);
+        Assert.True(await app.Phone.Tap("+1 vrk"));
         await app.UntilServer(async () => (await crew1.Json("/UnavailableSchedule"))[0].GetProperty("schedule").GetProperty("endTimeUTC").GetDateTime().Date == end.ToUniversalTime().Date);
         Assert.Equal(created.GetProperty("id").GetInt32(), (await crew1.Json("/UnavailableSchedule"))[0].GetProperty("id").GetInt32());
 

@@ -36,6 +36,8 @@ public class SignInTests(Backend backend) : IClassFixture<Backend>
         await app.SignIn();
         await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("device: ") && l.Contains(" CREW unit")));
         Assert.Equal("false", Preferences.Get("IsTokenNew", ""));
+        await app.OnUI(() => Task.FromResult(app.Get<SettingsViewModel>().NotificationSoundForMission = "Virve"));
+        await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("missions Sounds/virve.wav, surveys default")));
 
         await QualaRen.App.LogException(new InvalidOperationException("Testivirhe"), "Virhe", "Kokeilu", null);
         await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("LogDebugString") && l.Contains("Testivirhe")));

@@ -172,6 +172,18 @@ namespace QualaRen.ViewModels
                 Preferences.Set("UnavailableTimeEndTime", UnavailableTimeEndTime.Ticks);
                 await UpdateUnavailableSchedule();
             }
+            else if (e.PropertyName == "NotificationSoundForMission" || e.PropertyName == "NotificationSoundForSurvey")
+            {
+                // The server sends pushes with the sounds chosen for the channels.
+                try
+                {
+                    await apiService.NotificationRegisterEndpoint.UpdateNotificationSoundsAsync(getSoundPathForName(NotificationSoundForMission), getSoundPathForName(NotificationSoundForSurvey));
+                }
+                catch (Exception ex)
+                {
+                    await App.LogException(ex, "Error", "", "OK");
+                }
+            }
         }
         /// <summary>
         /// The culture is taken from SelectedLang, not from newLang. On failure the error is logged
