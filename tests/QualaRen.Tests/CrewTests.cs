@@ -47,6 +47,9 @@ public class CrewTests : IClassFixture<Backend>
         Assert.True(await app.Phone.Tap("Tulen"));
         await app.Until(() => vm.EnrollmentInfo2 == "Olen ilmoittautunut saapuvaksi" && Station(vm, 10).EnrollmentNumbers.OnTheWay == 1);
         Assert.Equal(new[] { "Matti Virtanen" }, Station(vm, 10).EnrollmentNumbers.OnTheWayNames.Select(c => c.Name));
+        // The station's numbers on the screen follow the recount.
+        var lines = app.Phone.Show().Split('\n').Select(l => l.Trim()).ToList();
+        Assert.Equal("1", lines[lines.IndexOf("Matkalla") + 1]);
 
         using var crew2 = await Api.SignIn("crew2");
         Assert.True((await crew2.Post("/Enrollment", new EnrollmentDto { GroupId = 10, Status = "Kieltäydyn", StatusConst = "REJECTED", ClientSendTime = DateTime.UtcNow })).IsSuccessStatusCode);

@@ -1,11 +1,25 @@
+using System.ComponentModel;
 using ActDataModels.Models;
 
 namespace QualaRen.Models;
 
 /// <summary>
-/// A group with its enrollment numbers attached.
+/// A group with its enrollment numbers attached. The numbers are recounted in place, so a change
+/// is announced for the station's bound views.
 /// </summary>
-public class Station : Group
+public class Station : Group, INotifyPropertyChanged
 {
-	public EnrollmentNumberDto EnrollmentNumbers { get; set; }
+	private EnrollmentNumberDto enrollmentNumbers;
+
+	public EnrollmentNumberDto EnrollmentNumbers
+	{
+		get => enrollmentNumbers;
+		set
+		{
+			enrollmentNumbers = value;
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnrollmentNumbers)));
+		}
+	}
+
+	public event PropertyChangedEventHandler PropertyChanged;
 }
