@@ -16,7 +16,6 @@ using Application = Android.App.Application;
 using QualaRen.Models;
 using QualaRen.Helpers;
 using Microsoft.Maui.Media;
-using Azure;
 using Microsoft.Maui.Networking;
 using System.Threading;
 using QualaRen.Services;
@@ -349,7 +348,6 @@ namespace QualaRen.Platforms.Android.Services
                                                     return;
                                                 }
 
-                                                Azure.Maps.Routing.Models.RouteDirections resultObj2 = Newtonsoft.Json.JsonConvert.DeserializeObject<Azure.Maps.Routing.Models.RouteDirections>(saapumisresponsu);
                                                 // The summary DTO supplies the travel time. If
                                                 // TravelTimeDuration is null, the cast to int below
                                                 // throws and the catch block handles it.

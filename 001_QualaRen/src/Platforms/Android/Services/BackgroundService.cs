@@ -14,7 +14,6 @@ using Application = Android.App.Application;
 using QualaRen.Models;
 using QualaRen.Helpers;
 using Microsoft.Maui.Media;
-using Azure;
 using Microsoft.Maui.Networking;
 using System.Threading;
 using QualaRen.Services;
