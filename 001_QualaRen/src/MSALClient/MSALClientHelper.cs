@@ -31,7 +31,14 @@ public class MSALClientHelper
 			PublicClientApplication = PublicClientApplicationBuilder.Create(AzureADConfig.ClientId)
 				.WithAuthority(AzureADConfig.Instance.TrimEnd('/') + "/" + AzureADConfig.TenantId, false)
 				.WithInstanceDiscovery(false)
+#if ANDROID
+				.WithRedirectUri(PlatformConfig.Instance.RedirectUri ?? AzureADConfig.AndroidRedirectUri)
+#elif IOS
+				.WithRedirectUri(PlatformConfig.Instance.RedirectUri ?? AzureADConfig.iOSRedirectUri)
+				.WithIosKeychainSecurityGroup("com.microsoft.adalcache")
+#else
 				.WithRedirectUri(PlatformConfig.Instance.RedirectUri ?? "http://localhost")
+#endif
 				.Build();
 #if !ANDROID && !IOS
 			// Desktop MSAL keeps its cache in memory only; the phones keep it in their own store.
