@@ -65,6 +65,9 @@ public sealed class AppSession : IDisposable
     {
         folder ??= Directory.CreateTempSubdirectory("qualaren-phone-").FullName;
         QualaRen.App.user = null;
+        // A phone starts in its own culture, not in the language the previous app chose.
+        typeof(QualaRen.App).Assembly.GetType("QualaRen.Resources.Languages.Strings")!.GetProperty("Culture", BindingFlags.Static | BindingFlags.NonPublic)!
+            .SetValue(null, System.Globalization.CultureInfo.InvariantCulture);
         // One sign-in client serves the process; a new phone gets its own token cache file.
         var helper = PublicClientSingleton.Instance.MSALClientHelper;
         typeof(MSALClientHelper).GetProperty(nameof(MSALClientHelper.PublicClientApplication))!.SetValue(helper, null);
