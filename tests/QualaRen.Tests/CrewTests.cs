@@ -27,7 +27,7 @@ public class CrewTests : IClassFixture<Backend>
     public async Task MainPage_ShowsMissionsOfTheStations_AndTheStationsWithNamesAndSkills()
     {
         using var crew2 = await Api.SignIn("crew2");
-        var arrival = DateTime.UtcNow.AddMinutes(7);
+        var arrival = DateTime.UtcNow.AddMinutes(15);
         await crew2.Post("/Enrollment", new EnrollmentDto { GroupId = 10, Status = "Ilmoittauduin saapuvaksi", StatusConst = "ONTHEWAY", EstimatedArriveTime = arrival, ClientSendTime = DateTime.UtcNow });
         var (app, vm) = await SignedIn("crew1");
         using var _ = app;
@@ -37,6 +37,11 @@ public class CrewTests : IClassFixture<Backend>
         Assert.Contains("Rakennuspalo: keskisuuri", screen);
         Assert.Contains("Pohjoinen asema", screen);
         Assert.Contains($"Liisa Korhonen (EA) {arrival.ToLocalTime():HH:mm}", screen);
+
+        // Those on the way are listed by their arrival, not by name: Matti in 10 minutes, then Liisa in 15.
+        Assert.True(await app.Phone.Tap("Tulen"));
+        await app.Until(() => Station(vm, 10).EnrollmentNumbers.OnTheWay == 2);
+        Assert.Equal(new[] { "Matti Virtanen", "Liisa Korhonen" }, Station(vm, 10).EnrollmentNumbers.OnTheWayNames.Select(c => c.Name));
     }
 
     [Fact]
