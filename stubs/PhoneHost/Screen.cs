@@ -102,8 +102,7 @@ public static class Screen
     public static bool Tap(Page page, string text)
     {
         var all = All(page);
-        var n = new Dictionary<string, int>();
-        foreach (var element in all.Where(e => Describe(e, n) != null).OrderBy(e => e is Button or RadioButton ? 0 : 1))
+        foreach (var element in all)
         {
             switch (element)
             {
@@ -115,7 +114,7 @@ public static class Screen
                     return true;
             }
         }
-        n = new Dictionary<string, int>();
+        var n = new Dictionary<string, int>();
         foreach (var element in all)
         {
             string shown = Describe(element, n);
