@@ -39,6 +39,21 @@ public class UnitTests : IClassFixture<Backend>
         await restarted.Until(() => restarted.Phone.CurrentPage is QualaRen.View.MainPage && restarted.Get<MainPageViewModel>().Missions.Count == 2);
     }
 
+    [Fact]
+    public async Task Unit_PicksAnotherUnitFromTheMenu_AndLandsOnItsMissions()
+    {
+        using var app = AppSession.Start("unit1");
+        Microsoft.Maui.Storage.Preferences.Set("DefaultUnitID", 100);
+        Microsoft.Maui.Storage.Preferences.Set("DefaultUnit", "KUP101");
+        await app.SignIn();
+        await app.Until(() => app.Phone.CurrentPage is QualaRen.View.MainPage);
+        Assert.True(await app.Phone.Menu("Valitse yksikkö"));
+        Assert.True(await app.Phone.WaitFor("picker: [KUP101] of KUP101 | KUP201"), app.Phone.Show());
+        Assert.True(await app.Phone.Pick("KUP201"));
+        Assert.True(await app.Phone.Tap("Accept"));
+        await app.Until(() => app.Phone.CurrentPage is QualaRen.View.MainPage && app.Get<MainPageViewModel>().MyEntity?.Id == 101);
+    }
+
     [Theory]
     [InlineData(999)]
     [InlineData(200)]

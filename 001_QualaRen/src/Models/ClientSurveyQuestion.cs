@@ -9,5 +9,6 @@ namespace QualaRen.Models
 	{
 		public WorkCallAnswerCheck AnswerCheck { get; set; }
 		public DateTime SurveyTimeForSorting { get; set; }
+		public bool ForceUserToAnswerYesNo { get; set; }
 	}
 }

@@ -1,0 +1,8 @@
+namespace ActDataModels.Models
+{
+    public class CodeTypeDto
+    {
+        public int Id { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ActDataModels.Models
+{
+    public class Route
+    {
+        public Summary? Summary { get; set; }
+    }
+}
