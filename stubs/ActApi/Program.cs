@@ -236,7 +236,6 @@ app.MapGet("/Survey/Questions/All/{orgId:int}", (HttpContext c, int orgId) =>
         return questions.Any() ? Results.Ok(questions) : Results.NotFound();
     }
 });
-app.MapGet("/Survey/Questions/{id:int}", (int id) => { lock (store.Lock) return store.Questions.FirstOrDefault(q => q.Id == id) is { } q ? Results.Ok(q) : Results.NotFound(); });
 app.MapPost("/Survey/Questions", async (HttpContext c, SurveyQuestionDto q) =>
 {
     int orgId = c.SeedUser().OrganizationIds.First();
@@ -329,13 +328,11 @@ app.MapPost("/NotificationRegisteration/UpdateNotificationSounds", (DeviceRegist
 });
 
 // ---- logger
-foreach (string kind in new[] { "LogDebugBase64String", "LogDebugString", "LogInfoString", "LogInfo", "LogFatal" })
+foreach (string kind in new[] { "LogDebugString", "LogInfoString" })
 {
     app.MapPost($"/Logger/{kind}", async (HttpRequest r) =>
     {
         string body = await new StreamReader(r.Body).ReadToEndAsync();
-        if (kind == "LogDebugBase64String")
-            body = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(body));
         store.Log(kind, body);
         return Results.Ok();
     });

@@ -98,16 +98,6 @@ public static class SignInEndpoints
         string tenant = store.Seed.TenantId;
         string Issuer(HttpRequest r) => $"{r.Scheme}://{r.Host}/{tenant}/v2.0";
 
-        app.MapGet($"/{tenant}/v2.0/.well-known/openid-configuration", (HttpRequest r) => Results.Json(new Dictionary<string, object>
-        {
-            ["issuer"] = Issuer(r),
-            ["authorization_endpoint"] = $"{r.Scheme}://{r.Host}/{tenant}/oauth2/v2.0/authorize",
-            ["token_endpoint"] = $"{r.Scheme}://{r.Host}/{tenant}/oauth2/v2.0/token",
-            ["response_types_supported"] = new[] { "code" },
-            ["subject_types_supported"] = new[] { "pairwise" },
-            ["id_token_signing_alg_values_supported"] = new[] { "HS256" }
-        }));
-
         // The sign-in page: without a username it shows the form, with a known one it sends the
         // browser back to the app's redirect URI with a code.
         app.MapGet($"/{tenant}/oauth2/v2.0/authorize", (HttpRequest r) =>

@@ -16,7 +16,7 @@ public class SeedMission : MissionDto
     public List<int> StationIds { get; set; } = new();
     public List<int> EntityIds { get; set; } = new();
 }
-public record SeedData(string TenantId, string ClientId, List<OrganizationDto> Organizations, List<CodeDto> Codes, List<SeedCrewMember> CrewMembers,
+public record SeedData(string TenantId, string ClientId, List<CodeDto> Codes, List<SeedCrewMember> CrewMembers,
     List<SeedUser> Users, List<SeedStation> Stations, List<Entity> Entities, List<SeedMission> Missions, List<SeedQuestion> Questions, List<ConfigDto> Configs);
 
 /// <summary>
@@ -40,7 +40,6 @@ public class Store
     public List<SurveyAnswerDto> Answers { get; } = new();
     public Dictionary<int, UserProfileDto> Profiles { get; } = new();
     public Dictionary<string, DeviceRegistrationDto> Devices { get; } = new();
-    public List<string> Logs { get; } = new();
     private int nextId = 5000;
 
     public Store(string dataFile)
@@ -152,10 +151,5 @@ public class Store
         }).ToList();
     }
 
-    public void Log(string kind, string text)
-    {
-        string line = $"[{DateTime.Now:HH:mm:ss}] {kind}: {text}";
-        lock (Logs) Logs.Add(line);
-        Console.WriteLine(line);
-    }
+    public void Log(string kind, string text) => Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] {kind}: {text}");
 }

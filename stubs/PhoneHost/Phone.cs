@@ -141,9 +141,9 @@ public class Phone
 static class ShellExtensions
 {
     /// <summary>
-    /// The flyout's visible entries (the role's menu).
+    /// The flyout's visible entries (the role's menu); none where the shown page turns the flyout off.
     /// </summary>
     public static List<ShellContent> FlyoutItems(this Shell shell) =>
-        shell.Items.Where(i => i.FlyoutItemIsVisible && i.IsVisible).SelectMany(i => i.Items).SelectMany(s => s.Items)
+        ((IFlyoutView)shell).FlyoutBehavior == FlyoutBehavior.Disabled ? new() : shell.Items.Where(i => i.FlyoutItemIsVisible && i.IsVisible).SelectMany(i => i.Items).SelectMany(s => s.Items)
             .Where(c => c.FlyoutItemIsVisible && c.IsVisible).ToList();
 }

@@ -28,11 +28,8 @@ public class MainThreadDispatcher : IDispatcher, IDispatcherProvider
             SynchronizationContext.SetSynchronizationContext(new Context(this));
             foreach (var action in queue.GetConsumingEnumerable())
             {
-                var started = DateTime.Now;
-                if (Environment.GetEnvironmentVariable("QR_TRACE") == "2") Console.WriteLine($"[ui] {action.Method.DeclaringType}.{action.Method.Name}");
                 try { action(); }
                 catch (Exception ex) { Console.WriteLine($"[ui thread] {ex.GetType().Name}: {ex.Message}"); }
-                if (Environment.GetEnvironmentVariable("QR_TRACE") != null && DateTime.Now - started > TimeSpan.FromSeconds(1)) Console.WriteLine($"[ui thread] slow {action.Method}");
             }
         }) { IsBackground = true, Name = "UI" };
         thread.Start();

@@ -19,21 +19,27 @@ while (Console.ReadLine() is { } line)
     string command = line.Split(' ', 2)[0];
     string rest = line.Length > command.Length ? line[(command.Length + 1)..].Trim() : "";
     bool ok = true;
-    if (Environment.GetEnvironmentVariable("QR_TRACE") != null) Console.WriteLine($"> {line}");
-    switch (command)
+    try
     {
-        case "quit": phone.Stop(); return;
-        case "show": break;
-        case "tap": ok = await phone.Tap(rest); break;
-        case "pick": ok = await phone.Pick(rest); break;
-        case "menu": ok = await phone.Menu(rest); break;
-        case "back": await phone.Back(); break;
-        case "type":
-            var parts = rest.Split('=', 2);
-            ok = parts.Length == 2 && await phone.Type(parts[0].Trim(), parts[1].Trim());
-            break;
-        case "wait": await Task.Delay(TimeSpan.FromSeconds(double.Parse(rest == "" ? "2" : rest, CultureInfo.InvariantCulture))); break;
-        default: ok = false; break;
+        switch (command)
+        {
+            case "quit": phone.Stop(); return;
+            case "show": break;
+            case "tap": ok = await phone.Tap(rest); break;
+            case "pick": ok = await phone.Pick(rest); break;
+            case "menu": ok = await phone.Menu(rest); break;
+            case "back": await phone.Back(); break;
+            case "type":
+                var parts = rest.Split('=', 2);
+                ok = parts.Length == 2 && await phone.Type(parts[0].Trim(), parts[1].Trim());
+                break;
+            case "wait": await Task.Delay(TimeSpan.FromSeconds(double.Parse(rest == "" ? "2" : rest, CultureInfo.InvariantCulture))); break;
+            default: ok = false; break;
+        }
+    }
+    catch (Exception ex) when (ex is FormatException or ArgumentException or OverflowException)
+    {
+        Console.WriteLine($"(can't read the value in {line}: {ex.Message})");
     }
     if (!ok)
         Console.WriteLine($"(nothing to {line})");

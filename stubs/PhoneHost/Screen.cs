@@ -19,7 +19,7 @@ public static class Screen
         var page = phone.Shell?.CurrentPage;
         var menu = phone.Shell?.FlyoutItems().Select(c => c.Title).ToList() ?? new();
         text.AppendLine($"=== {page?.Title} ({page?.GetType().Name})");
-        if (page != null && menu.Count > 0 && phone.Shell.FlyoutBehavior != FlyoutBehavior.Disabled && Shell.GetFlyoutBehavior(page) != FlyoutBehavior.Disabled)
+        if (page != null && menu.Count > 0)
             text.AppendLine("menu: " + string.Join(" | ", menu));
         var n = new Dictionary<string, int>();
         foreach (var (view, depth) in Visible(page))
@@ -97,7 +97,7 @@ public static class Screen
 
     static List<Element> All(Page page) => Visible(page).Select(v => v.Item1).ToList();
 
-    static bool Matches(string shown, string text) => shown != null && (shown == text || shown.Contains(text, StringComparison.CurrentCultureIgnoreCase));
+    static bool Matches(string shown, string text) => !string.IsNullOrEmpty(text) && shown != null && (shown == text || shown.Contains(text, StringComparison.CurrentCultureIgnoreCase));
 
     public static bool Tap(Page page, string text)
     {
@@ -109,7 +109,7 @@ public static class Screen
                 case Button b when Matches(Caption(b.Text, b.FontFamily), text) && b.IsEnabled:
                     ((IButtonController)b).SendClicked();
                     return true;
-                case RadioButton r when Matches(r.Content?.ToString(), text):
+                case RadioButton r when Matches(r.Content?.ToString(), text) && r.IsEnabled:
                     r.IsChecked = true;
                     return true;
             }
@@ -118,12 +118,12 @@ public static class Screen
         foreach (var element in all)
         {
             string shown = Describe(element, n);
-            if (element is Switch s && shown.StartsWith($"[switch {text.Replace("switch", "").Trim()}:"))
+            if (element is Switch { IsEnabled: true } s && shown.StartsWith($"[switch {text.Replace("switch", "").Trim()}:"))
             {
                 s.IsToggled = !s.IsToggled;
                 return true;
             }
-            if (element is Label l && Matches(shown, text) && Tappable(l) is var (target, tap) && target != null)
+            if (element is Label l && Matches(shown, text) && Tappable(l) is var (target, tap) && target is { IsEnabled: true })
             {
                 typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
                     .Invoke(tap, [target, null]);
@@ -153,17 +153,17 @@ public static class Screen
             string shown = Describe(element, n);
             switch (element)
             {
-                case Entry e when Matches(e.Placeholder, field) || Matches(e.Text, field):
+                case Entry e when (Matches(e.Placeholder, field) || Matches(e.Text, field)) && e.IsEnabled:
                     e.Text = value;
                     return true;
-                case Stepper st when shown.StartsWith($"[{field}:"):
+                case Stepper st when shown.StartsWith($"[{field}:") && st.IsEnabled:
                     st.Value = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
                     return true;
-                case DatePicker d when shown.StartsWith($"[{field}:"):
-                    d.Date = DateTime.Parse(value);
+                case DatePicker d when shown.StartsWith($"[{field}:") && d.IsEnabled:
+                    d.Date = DateTime.ParseExact(value, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
                     return true;
-                case TimePicker t when shown.StartsWith($"[{field}:"):
-                    t.Time = TimeSpan.Parse(value);
+                case TimePicker t when shown.StartsWith($"[{field}:") && t.IsEnabled:
+                    t.Time = TimeSpan.ParseExact(value, @"hh\:mm", System.Globalization.CultureInfo.InvariantCulture);
                     return true;
             }
         }
@@ -172,7 +172,7 @@ public static class Screen
 
     public static bool Pick(Page page, string item)
     {
-        foreach (var picker in All(page).OfType<Picker>())
+        foreach (var picker in All(page).OfType<Picker>().Where(p => p.IsEnabled))
         {
             var items = (picker.ItemsSource ?? (IList)picker.Items).Cast<object>().ToList();
             int index = items.FindIndex(i => Matches(i?.ToString(), item));
