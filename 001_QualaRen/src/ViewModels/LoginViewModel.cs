@@ -109,7 +109,7 @@ public partial class LoginViewModel : BaseViewModel
 #if ANDROID
             if (role.Value == UserInfo.unitRole.Value)
                 MainActivity.StartBackgroundServices();
-            else if (role.Value == UserInfo.crewRole.Value)
+            else if (role.Value == UserInfo.crewRole.Value && Preferences.Get("UseAutoRouteEstimation", false))
                 MainActivity.StartArriveEstimationService();
 #endif
             await App.LogInfo($"Kirjautuminen: {App.user.Username} ({role.Value})");

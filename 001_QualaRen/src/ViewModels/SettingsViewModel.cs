@@ -138,6 +138,12 @@ namespace QualaRen.ViewModels
             else if (e.PropertyName == "UseAutoRouteEstimation")
             {
                 Preferences.Set("UseAutoRouteEstimation", UseAutoRouteEstimation);
+#if ANDROID
+                if (UseAutoRouteEstimation)
+                    MainActivity.StartArriveEstimationService();
+                else
+                    MainActivity.StopArriveEstimationService();
+#endif
             }
             else if (e.PropertyName == "AdditionalArriveMinutes")
             {

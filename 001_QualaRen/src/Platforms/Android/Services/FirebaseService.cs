@@ -10,7 +10,7 @@ namespace QualaRen.Platforms.Android.Services;
 
 // Use the service name here to uniquely identify from other apps on a device
 // which service's action to invoke
-[Service(Name = "com.pribenia.qualaren.FirebaseService"), IntentFilter(new[] { "com.google.firebase.MESSAGING_EVENT" })]
+[Service(Name = "com.pribenia.qualaren.FirebaseService", Exported = false), IntentFilter(new[] { "com.google.firebase.MESSAGING_EVENT" })]
 public class FirebaseService : FirebaseMessagingService
 {
 	// Android creates this service itself from the manifest entry, so it needs a public
