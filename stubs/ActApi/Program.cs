@@ -11,7 +11,7 @@ builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "https://localhost:7138
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.ReferenceHandler = ReferenceHandler.IgnoreCycles);
 builder.Services.AddSignalR().AddJsonProtocol(o => o.PayloadSerializerOptions.ReferenceHandler = ReferenceHandler.IgnoreCycles);
 var store = new Store(Path.Combine(AppContext.BaseDirectory, "data.json"));
-var tokens = new Tokens();
+var tokens = new Tokens(Path.Combine(AppContext.BaseDirectory, "signing.key"));
 builder.Services.AddSingleton(store);
 var app = builder.Build();
 var hub = app.Services.GetRequiredService<IHubContext<ChatHub>>();

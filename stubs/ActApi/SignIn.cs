@@ -9,16 +9,23 @@ using Microsoft.AspNetCore.WebUtilities;
 
 namespace ActApi;
 
-public class Tokens
+public class Tokens(string keyFile)
 {
-    private readonly byte[] key = RandomNumberGenerator.GetBytes(32);
+    // Kept in a file, so the phones' stored sign-ins outlive a restart of this server, as Azure AD's do.
+    private readonly byte[] key = File.Exists(keyFile) ? File.ReadAllBytes(keyFile) : Save(keyFile, RandomNumberGenerator.GetBytes(32));
     private readonly ConcurrentDictionary<string, (string User, string Challenge)> codes = new();
+
+    static byte[] Save(string file, byte[] bytes)
+    {
+        File.WriteAllBytes(file, bytes);
+        return bytes;
+    }
 
     static string B64(byte[] bytes) => WebEncoders.Base64UrlEncode(bytes);
     static string B64(object value) => B64(JsonSerializer.SerializeToUtf8Bytes(value));
 
     /// <summary>
-    /// header.payload.signature, signed with this process's key.
+    /// header.payload.signature, signed with the key.
     /// </summary>
     public string Sign(Dictionary<string, object> claims)
     {
