@@ -144,6 +144,7 @@ static class ShellExtensions
     /// The flyout's visible entries (the role's menu); none where the shown page turns the flyout off.
     /// </summary>
     public static List<ShellContent> FlyoutItems(this Shell shell) =>
-        ((IFlyoutView)shell).FlyoutBehavior == FlyoutBehavior.Disabled ? new() : shell.Items.Where(i => i.FlyoutItemIsVisible && i.IsVisible).SelectMany(i => i.Items).SelectMany(s => s.Items)
+        ((IFlyoutView)shell).FlyoutBehavior == FlyoutBehavior.Disabled ? new() :
+        shell.Items.Where(i => i.FlyoutItemIsVisible && i.IsVisible).SelectMany(i => i.Items).SelectMany(s => s.Items)
             .Where(c => c.FlyoutItemIsVisible && c.IsVisible).ToList();
 }
