@@ -51,10 +51,15 @@ public class Phone
             IPlatformApplication.Current = new HostApplication(phone.MauiApp.Services, null);
             var app = phone.MauiApp.Services.GetRequiredService<IApplication>();
             IPlatformApplication.Current = new HostApplication(phone.MauiApp.Services, app);
-            var context = new MauiContext(phone.MauiApp.Services);
+            var context = new MauiContext(new DialogServices(phone.MauiApp.Services, phone));
             ((Application)app).Handler = new HostHandler(context);
             phone.Window = (Window)app.CreateWindow(new ActivationState(context));
             phone.Window.Handler = new HostHandler(context);
+            // As the platform's window does: the shell is shown, and its alerts reach the window's
+            // alert manager, which asks the window's services for the dialogs.
+            ((IVisualElementController)phone.Window.Page).IsPlatformEnabled = true;
+            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(phone.Window);
+            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
             Send(phone.Window.Page, "SendAppearing");
             phone.Shell.Navigated += (s, e) => phone.Refresh();
             phone.Refresh();
@@ -63,6 +68,50 @@ public class Phone
     }
 
     public Shell Shell => Window?.Page as Shell;
+
+    readonly List<Dialog> dialogs = new();
+
+    /// <summary>
+    /// The open alert or action sheet on top, if any.
+    /// </summary>
+    public Dialog Dialog { get { lock (dialogs) return dialogs.LastOrDefault(); } }
+
+    /// <summary>
+    /// Opens a dialog; it stays until one of its buttons is tapped, and that button's text answers it.
+    /// </summary>
+    Task<T> Open<T>(string title, string message, IEnumerable<string> buttons, Func<string, T> result)
+    {
+        var answer = new TaskCompletionSource<T>();
+        Dialog dialog = null;
+        dialog = new Dialog(title, message, buttons.Where(b => b != null).ToList(), text =>
+        {
+            lock (dialogs) dialogs.Remove(dialog);
+            answer.SetResult(result(text));
+        });
+        lock (dialogs) dialogs.Add(dialog);
+        return answer.Task;
+    }
+
+    /// <summary>
+    /// The window's services with the two dialogs that the app shows: the alert (accept gives true)
+    /// and the action sheet (the tapped button's text, cancel included).
+    /// </summary>
+    class DialogServices(IServiceProvider services, Phone phone) : IKeyedServiceProvider
+    {
+        public object GetService(Type serviceType) => services.GetService(serviceType);
+
+        public object GetKeyedService(Type serviceType, object serviceKey) => serviceKey switch
+        {
+            "Microsoft.Maui.Controls.DisplayAlert" => (Func<Page, AlertArguments, Task<bool>>)((page, alert) =>
+                phone.Open(alert.Title, alert.Message, [alert.Accept, alert.Cancel], text => text == alert.Accept)),
+            "Microsoft.Maui.Controls.DisplayActionSheet" => (Func<Page, ActionSheetArguments, Task<string>>)((page, sheet) =>
+                phone.Open(sheet.Title, null, sheet.Buttons.Append(sheet.Destruction).Append(sheet.Cancel), text => text)),
+            _ => ((IKeyedServiceProvider)services).GetKeyedService(serviceType, serviceKey)
+        };
+
+        public object GetRequiredKeyedService(Type serviceType, object serviceKey) =>
+            GetKeyedService(serviceType, serviceKey) ?? ((IKeyedServiceProvider)services).GetRequiredKeyedService(serviceType, serviceKey);
+    }
 
     Page shownPage;
 
@@ -98,13 +147,14 @@ public class Phone
         target?.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, System.Type.EmptyTypes)?.Invoke(target, null);
 
     /// <summary>
-    /// Taps what shows the text: a button, a radio button, a switch, a list item or an expander's header.
+    /// Taps what shows the text: a button, a radio button, a switch, a list item or an expander's header;
+    /// while a dialog is open, only one of its buttons.
     /// </summary>
-    public Task<bool> Tap(string text) => UI.Run(() => Task.FromResult(Screen.Tap(CurrentPage, text)));
+    public Task<bool> Tap(string text) => UI.Run(() => Task.FromResult(Dialog is { } dialog ? Screen.Answer(dialog, text) : Screen.Tap(CurrentPage, text)));
 
-    public Task<bool> Type(string field, string text) => UI.Run(() => Task.FromResult(Screen.Type(CurrentPage, field, text)));
+    public Task<bool> Type(string field, string text) => UI.Run(() => Task.FromResult(Dialog == null && Screen.Type(CurrentPage, field, text)));
 
-    public Task<bool> Pick(string item) => UI.Run(() => Task.FromResult(Screen.Pick(CurrentPage, item)));
+    public Task<bool> Pick(string item) => UI.Run(() => Task.FromResult(Dialog == null && Screen.Pick(CurrentPage, item)));
 
     /// <summary>
     /// Opens a flyout menu entry by its title.
@@ -112,7 +162,7 @@ public class Phone
     public Task<bool> Menu(string title) => UI.Run(async () =>
     {
         var content = Shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).FirstOrDefault(c => c.Title == title && c.IsVisible);
-        if (content == null || !Shell.FlyoutItems().Contains(content))
+        if (content == null || Dialog != null || !Shell.FlyoutItems().Contains(content))
             return false;
         // As tapping the flyout entry does.
         ((IShellController)Shell).OnFlyoutItemSelected(content);
@@ -120,7 +170,13 @@ public class Phone
         return true;
     });
 
-    public Task Back() => UI.Run(async () => { await Shell.GoToAsync(".."); return true; });
+    public Task<bool> Back() => UI.Run(async () =>
+    {
+        if (Dialog != null)
+            return false;
+        await Shell.GoToAsync("..");
+        return true;
+    });
 
     public string Show() => UI.Run(() => { Refresh(); return Task.FromResult(Screen.Render(this)); }).Result;
 
@@ -137,6 +193,11 @@ public class Phone
 
     public void Stop() => UI.Run(() => (MauiApp as IDisposable)?.Dispose()).Wait();
 }
+
+/// <summary>
+/// An alert or action sheet as the screen shows it; Answer closes it with a button's text.
+/// </summary>
+public record Dialog(string Title, string Message, List<string> Buttons, Action<string> Answer);
 
 static class ShellExtensions
 {

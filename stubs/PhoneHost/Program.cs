@@ -28,7 +28,7 @@ while (Console.ReadLine() is { } line)
             case "tap": ok = await phone.Tap(rest); break;
             case "pick": ok = await phone.Pick(rest); break;
             case "menu": ok = await phone.Menu(rest); break;
-            case "back": await phone.Back(); break;
+            case "back": ok = await phone.Back(); break;
             case "type":
                 var parts = rest.Split('=', 2);
                 ok = parts.Length == 2 && await phone.Type(parts[0].Trim(), parts[1].Trim());

@@ -18,6 +18,11 @@ public static class Screen
         var text = new StringBuilder();
         var page = phone.Shell?.CurrentPage;
         var menu = phone.Shell?.FlyoutItems().Select(c => c.Title).ToList() ?? new();
+        if (phone.Dialog is { } dialog)
+        {
+            text.AppendLine($"*** {dialog.Title}" + (string.IsNullOrEmpty(dialog.Message) ? "" : $": {dialog.Message}"));
+            text.AppendLine("*** " + string.Join(" ", dialog.Buttons.Select(b => $"[{b}]")));
+        }
         text.AppendLine($"=== {page?.Title} ({page?.GetType().Name})");
         if (page != null && menu.Count > 0)
             text.AppendLine("menu: " + string.Join(" | ", menu));
@@ -131,6 +136,18 @@ public static class Screen
             }
         }
         return false;
+    }
+
+    /// <summary>
+    /// Taps a button of an open dialog.
+    /// </summary>
+    public static bool Answer(Dialog dialog, string text)
+    {
+        string button = dialog.Buttons.FirstOrDefault(b => b == text) ?? dialog.Buttons.FirstOrDefault(b => Matches(b, text));
+        if (button == null)
+            return false;
+        dialog.Answer(button);
+        return true;
     }
 
     static (View, TapGestureRecognizer) Tappable(Element element)

@@ -67,6 +67,37 @@ public class CrewTests : IClassFixture<Backend>
     }
 
     [Fact]
+    public async Task Enrolling_WithMissionsAtBothStations_AsksForTheStation()
+    {
+        var (app, vm) = await SignedIn("crew1");
+        using var _ = app;
+        using var alarmCentre = await Api.SignIn("staff1");
+        using var crew1 = await Api.SignIn("crew1");
+        var posted = await alarmCentre.Post("/Mission", new { missionCode = "103", missionLevel = "A", missionCodeText = "Ensivastetehtävä", targetCity = "Järvenpää", posLat = 60.47, posLon = 25.09, stationIds = new[] { 11 }, entityIds = new[] { 101 } });
+        int id = System.Text.Json.JsonDocument.Parse(await posted.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetInt32();
+        try
+        {
+            await app.Until(() => vm.Missions.Any(m => m.Id == id));
+            string before = await (await crew1.Get("/Enrollment")).Content.ReadAsStringAsync();
+            Assert.True(await app.Phone.Tap("Tulen"));
+            Assert.True(await app.Phone.WaitFor("*** [Keskusasema] [Pohjoinen asema] [Peruuta]"), app.Phone.Show());
+            Assert.True(await app.Phone.Tap("Peruuta"));
+            await Task.Delay(1000);
+            Assert.Equal(before, await (await crew1.Get("/Enrollment")).Content.ReadAsStringAsync());
+
+            Assert.True(await app.Phone.Tap("Tulen"));
+            Assert.True(await app.Phone.WaitFor("*** [Keskusasema] [Pohjoinen asema] [Peruuta]"), app.Phone.Show());
+            Assert.True(await app.Phone.Tap("Pohjoinen asema"));
+            await app.UntilServer(async () => (await crew1.Get("/Enrollment")).IsSuccessStatusCode && (await crew1.Json("/Enrollment"))[0].GetProperty("groupId").GetInt32() == 11);
+            Assert.Equal("ONTHEWAY", (await crew1.Json("/Enrollment"))[0].GetProperty("statusConst").GetString());
+        }
+        finally
+        {
+            await alarmCentre.Delete($"/Mission/{id}");
+        }
+    }
+
+    [Fact]
     public async Task NotificationAction_IsSentByTheUITimer()
     {
         var (app, vm) = await SignedIn("crew1");

@@ -58,7 +58,7 @@ public class SettingsTests(Backend backend) : IClassFixture<Backend>
 
         Assert.True(await app.Phone.Tap("switch 2"));
         await app.UntilServer(async () => (await crew1.Get("/UnavailableSchedule")).StatusCode == HttpStatusCode.NotFound);
-        Assert.False(settings.IsUnavailable);
+        await app.Until(() => !settings.IsUnavailable);
     }
 
     [Fact]
