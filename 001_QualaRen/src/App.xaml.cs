@@ -115,7 +115,7 @@ namespace QualaRen
 
                 // Connection failures and cancellations are not posted to the backend, because
                 // sending them would likely fail for the same reason.
-                if (!(ex is WebException) && !(ex is TaskCanceledException) && apiservice != null)
+                if (!(ex is WebException) && !(ex is HttpRequestException { StatusCode: null }) && !(ex is TaskCanceledException) && apiservice != null)
                 {
                     await apiservice.LoggerEndpoint.PostLogDebugString(stacktrace);
                 }

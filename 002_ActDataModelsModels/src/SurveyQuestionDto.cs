@@ -38,6 +38,7 @@ namespace ActDataModels.Models
                 }
                 else
                 {
+                    _answerOptions = null;
                     AnswerOptionItemsList = null;
                 }
             }

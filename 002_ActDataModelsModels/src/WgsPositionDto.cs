@@ -31,7 +31,7 @@ namespace ActDataModels.Models
             PosTime = DateTime.UtcNow;
         }
         /// <summary>
-        /// Returns false only for null input; malformed JSON throws instead of returning false.
+        /// Returns false for null input, malformed JSON and a JSON null.
         /// </summary>
         public static bool TryParse(string json, out WgsPositionDto wgspositions)
         {
@@ -40,8 +40,15 @@ namespace ActDataModels.Models
                 wgspositions = null;
                 return false;
             }
-            wgspositions = JsonConvert.DeserializeObject<WgsPositionDto>(json);
-            return true;
+            try
+            {
+                wgspositions = JsonConvert.DeserializeObject<WgsPositionDto>(json);
+            }
+            catch (JsonException)
+            {
+                wgspositions = null;
+            }
+            return wgspositions != null;
         }
     }
 }

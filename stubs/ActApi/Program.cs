@@ -308,7 +308,7 @@ app.MapGet("/Survey/Attachment/{id:int}", (int id) => store.Attachments.FirstOrD
 app.MapPost("/NotificationRegisteration", (DeviceRegistrationDto d) =>
 {
     lock (store.Lock) store.Devices[d.InstallationId ?? ""] = d;
-    store.Log("device", $"{d.InstallationId} {d.Role} unit {d.UnitID}");
+    store.Log("device", $"{d.InstallationId} {d.Role} unit {d.UnitID} tags {string.Join(",", d.Tags ?? [])}");
     return Results.Ok();
 });
 app.MapPost("/NotificationRegisteration/unregister", (DeviceRegistrationDto d) =>

@@ -103,6 +103,14 @@ public class CrewTests : IClassFixture<Backend>
         var (app, vm) = await SignedIn("crew1");
         using var _ = app;
         using var crew1 = await Api.SignIn("crew1");
+        // An action that can't reach the server leaves the timer free for the next one.
+        string address = QualaRen.App.APIBaseAddress;
+        QualaRen.App.APIBaseAddress = "https://localhost:1";
+        Preferences.Set("SendEnrollmentRequestedTime", DateTime.Now);
+        Preferences.Set("SendEnrollment", NotificationEvent.NOTIFICATION_ACCEPT_ACTION);
+        await app.Until(() => !Preferences.ContainsKey("SendEnrollment"));
+        QualaRen.App.APIBaseAddress = address;
+
         Preferences.Set("SendEnrollmentRequestedTime", DateTime.Now);
         Preferences.Set("SendEnrollment", NotificationEvent.NOTIFICATION_DECLINE_ACTION);
         await app.Until(() => vm.MyEnrollment?.Status == "Kieltäydyn");

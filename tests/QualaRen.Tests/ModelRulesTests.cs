@@ -53,6 +53,16 @@ public class ModelRulesTests
     }
 
     [Fact]
+    public void WgsPosition_TryParse_RefusesMalformedJsonAndANull()
+    {
+        Assert.True(WgsPositionDto.TryParse("{\"PosLat\":60.4,\"PosLon\":25.1}", out var position));
+        Assert.Equal(25.1, position.PosLon);
+        Assert.False(WgsPositionDto.TryParse("{\"PosLat\":60.4,", out position));
+        Assert.False(WgsPositionDto.TryParse("null", out position));
+        Assert.Null(position);
+    }
+
+    [Fact]
     public void UnavailableSchedule_IsAvailableOnlyOutsideItsPeriod()
     {
         UnavailableScheduleCrewMemberDto Period(int startHours, int? endHours) => new()

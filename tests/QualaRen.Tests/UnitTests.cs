@@ -8,7 +8,7 @@ namespace QualaRen.Tests;
 /// Job 8: the unit role picks its unit, sees the unit's missions and their details.
 /// </summary>
 [Collection("app")]
-public class UnitTests : IClassFixture<Backend>
+public class UnitTests(Backend backend) : IClassFixture<Backend>
 {
     [Fact]
     public async Task Unit_PicksItsUnit_SeesItsMissionsLive_OpensOne_AndKeepsTheUnitOverARestart()
@@ -45,8 +45,12 @@ public class UnitTests : IClassFixture<Backend>
         using var app = AppSession.Start("unit1");
         Microsoft.Maui.Storage.Preferences.Set("DefaultUnitID", 100);
         Microsoft.Maui.Storage.Preferences.Set("DefaultUnit", "KUP101");
+        Microsoft.Maui.Storage.Preferences.Set("DeviceToken", "fcm-token-2");
+        Microsoft.Maui.Storage.Preferences.Set("IsTokenNew", "true");
         await app.SignIn();
         await app.Until(() => app.Phone.CurrentPage is QualaRen.View.MainPage);
+        // The unit's push registration is tagged with the user's name.
+        await app.Until(() => backend.Log.ToArray().Any(l => l.Contains("UNIT unit 100 tags Ari Nieminen")));
         Assert.True(await app.Phone.Menu("Valitse yksikkö"));
         Assert.True(await app.Phone.WaitFor("picker: [KUP101] of KUP101 | KUP201"), app.Phone.Show());
         Assert.True(await app.Phone.Pick("KUP201"));

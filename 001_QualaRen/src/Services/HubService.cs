@@ -26,7 +26,6 @@ namespace QualaRen.Services
         public event Action<string, string> DataDeleteReceived;
 
         private IConnectivity _connectivity;
-        private bool success;
         private CancellationToken token;
         private CookieContainer cookies;
         private System.Net.Http.HttpClient? client;
@@ -42,16 +41,21 @@ namespace QualaRen.Services
         }
 
         /// <summary>
-        /// Builds a new connection on every call and returns whether the first start worked;
-        /// exceptions are logged and the last value of success is returned.
+        /// Builds a new connection on every call, after stopping and dropping the one before, and
+        /// returns whether the first start worked; exceptions are logged and false is returned.
         /// </summary>
         public async Task<bool> ConnectSignalR()
         {
+            bool success = false;
             try
             {
                 _signalRUri = new Uri(App.APIBaseAddress + "/Chat");
                 _mainPageViewModel = ServiceHelper.GetService<MainPageViewModel>();
-                _connection = new HubConnectionBuilder()
+                if (_connection != null)
+                {
+                    await _connection.DisposeAsync();
+                }
+                var connection = _connection = new HubConnectionBuilder()
                     .WithUrl(_signalRUri, options =>
                     {
                         // The AccessTokenProvider gets the correct user before EACH connection,
@@ -98,13 +102,20 @@ namespace QualaRen.Services
                     return Task.CompletedTask;
                 };
 
-                // Closed fires only once automatic reconnect has given up or the connection stops;
-                // this waits 1 to 5 whole seconds, picked at random, then blocks until the start
-                // completes.
+                // Closed fires only once automatic reconnect has given up or the connection stops.
+                // A connection that closed with an error is started again, each try after 1 to 5
+                // whole seconds picked at random, until it is connected; one stopped on purpose
+                // (no error) or dropped by DisconnectToSignalR or a newer connection stays closed.
                 _connection.Closed += async (error) =>
                 {
-                    await Task.Delay(1000 + (new Random().Next(0, 5) * 1000)).ConfigureAwait(true);
-                    _connection.StartAsync().Wait();
+                    while (error != null && connection == _connection && connection.State == HubConnectionState.Disconnected)
+                    {
+                        await Task.Delay(1000 + (new Random().Next(0, 5) * 1000)).ConfigureAwait(true);
+                        if (connection == _connection)
+                        {
+                            await HubService.ConnectWithRetryAsync(connection, token).ConfigureAwait(true);
+                        }
+                    }
                 };
 
                 _connection.Reconnecting += (error) =>
@@ -154,9 +165,12 @@ namespace QualaRen.Services
 
         public async Task DisconnectToSignalR()
         {
-            if (_connection != null && _connection.State != HubConnectionState.Disconnected)
+            // Dropped first, so its Closed handler does not start it again.
+            var connection = _connection;
+            _connection = null;
+            if (connection != null && connection.State != HubConnectionState.Disconnected)
             {
-                await _connection.StopAsync();
+                await connection.StopAsync();
             }
         }
         /// <summary>
@@ -166,7 +180,7 @@ namespace QualaRen.Services
         /// </summary>
         public async Task<bool> RegisterToGroup(bool tryReconnect = true)
         {
-            success = false;
+            bool success = false;
             if (tryReconnect)
             {
                 if (_connection == null || _connection.State != HubConnectionState.Connected)
@@ -318,9 +332,10 @@ namespace QualaRen.Services
                         DataUpdateReceived?.Invoke(dataUpdateObject);
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     // Don't pass back, message could not be handled
+                    await App.LogException(e, "Error", "", "OK");
                 }
             });
         }
@@ -383,11 +398,11 @@ namespace QualaRen.Services
                 if (retryContext.RetryReason is HttpRequestException httpException)
                 {
                     // An unauthorized reconnect is dropped and a fresh connection is built so the
-                    // next start fetches the current token.
+                    // next start fetches the current token. ConnectSignalR stops the old connection
+                    // itself; it is not awaited here, as that stop waits for this reconnect loop.
                     if (httpException.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         var _hubService = ServiceHelper.GetService<HubService>();
-                        _hubService._connection.StopAsync().Wait();
                         _ = _hubService.ConnectSignalR();
                     }
                 }

@@ -155,7 +155,7 @@ public partial class SettingsPage : ContentPage
                 // does the directory exists
                 if (!System.IO.Directory.Exists(directory))
                 {
-                    System.IO.Directory.CreateDirectory(directory, UnixFileMode.UserWrite);
+                    System.IO.Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 }
 
                 // For example, "Virve.wav" keeps its own name and gets the display name "Virve".
@@ -201,13 +201,11 @@ public partial class SettingsPage : ContentPage
                 values.Put("is_music", false);
                 values.Put("_display_name", displayName);
 
-                var targetURI = Android.Net.Uri.Parse(directory);
-
                 // The media scan runs without a listener, so this method returns before the scan
                 // finishes.
                 MediaScannerConnection.ScanFile(
                     activity.ApplicationContext, // context
-                new string[] { targetURI.Path },// path(s) to scan
+                new string[] { target },// path(s) to scan
                 new string[] { mimeType }, // MIME type(s) of each path (can be null entries)
                 null); // listener = null; not used         
 

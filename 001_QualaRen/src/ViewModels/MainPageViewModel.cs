@@ -142,7 +142,7 @@ namespace QualaRen.ViewModels
                     {
                         var deletedGroupMission = JsonConvert.DeserializeObject<GroupMission>(tmp.Content);
                         var missionToUpdate = this.Missions.Where(m => m.Id == deletedGroupMission.MissionId).FirstOrDefault();
-                        var gmTodelete = missionToUpdate.GroupMissions.Where(gm => gm.GroupId == deletedGroupMission.GroupId && gm.MissionId == deletedGroupMission.MissionId).FirstOrDefault();
+                        var gmTodelete = missionToUpdate?.GroupMissions.Where(gm => gm.GroupId == deletedGroupMission.GroupId && gm.MissionId == deletedGroupMission.MissionId).FirstOrDefault();
                         if (gmTodelete != null)
                         {
                             missionToUpdate.GroupMissions.Remove(gmTodelete);
@@ -622,10 +622,10 @@ namespace QualaRen.ViewModels
 
             int refreshIntSec;
 
-            // Poll interval in seconds from server config, default "60". If the value does not
-            // parse, refreshIntSec is 0 and data is refreshed on every tick while no refresh is
-            // already running.
+            // Poll interval in seconds from server config, default "60", also for a value that does
+            // not parse.
             bool result = int.TryParse(this.apiService.ConfigEndpoint.GetConfigValueByName("MauiAppPollIntervalInSeconds", "60"), out refreshIntSec);
+            if (!result) refreshIntSec = 60;
             if (!this.IsRefreshing)
             {
                 if (DateTime.Now.Subtract(this.dtDataLastUpdated).TotalSeconds > refreshIntSec)
@@ -736,91 +736,97 @@ namespace QualaRen.ViewModels
                 enroll.Id = 0;
                 var viewmodel = ServiceHelper.GetService<MainPageViewModel>();
                 viewmodel.IsBusy = true;
-                List<Enrollment> enrolls = await apiservice.EnrollmentEndpoint.GetMyEnrollments();
-                if (enrolls != null && enrolls.Any())
+                try
                 {
-                    // Reuses the newest enrollment on the server, ordered by ClientSendTime, so
-                    // the request updates it and does not create a duplicate. If there is none, Id
-                    // stays 0 and an insert happens instead.
-                    enroll = enrolls.OrderByDescending(e => e.ClientSendTime).FirstOrDefault();
-                }
+                    List<Enrollment> enrolls = await apiservice.EnrollmentEndpoint.GetMyEnrollments();
+                    if (enrolls != null && enrolls.Any())
+                    {
+                        // Reuses the newest enrollment on the server, ordered by ClientSendTime, so
+                        // the request updates it and does not create a duplicate. If there is none, Id
+                        // stays 0 and an insert happens instead.
+                        enroll = enrolls.OrderByDescending(e => e.ClientSendTime).FirstOrDefault();
+                    }
 
-                switch (action)
-                {
-                    case "ACCEPT_ACTION":
-                        Console.WriteLine("NOTIFICATION ACCEPT_ACTION SELECTED!! HandleNotificationAction()");
-                        await App.LogInfo("Sending enrollment from notification " + action, true);
-                        var settingsViewModel = ServiceHelper.GetService<SettingsViewModel>();
-                        if (settingsViewModel.UseAutoRouteEstimation)
-                        {
-                            var stationID = Preferences.Get("MyDefaultStationID", 0);
-                            var myStation = viewmodel.MyStations.Where((s) => s.Id == stationID).FirstOrDefault();
-                            if (myStation != null)
-                            {
-                                ChangeArrivalTimeViewModel changeArrivalTimeViewModel = ServiceHelper.GetService<ChangeArrivalTimeViewModel>();
-                                changeArrivalTimeViewModel.MyStation = myStation;
-                                await changeArrivalTimeViewModel.GetRouteToStationFromApiCommand.ExecuteAsync(null);
-                                var additionalMinutes = Preferences.Get("AdditionalArriveMinutes", 0);
-                                viewmodel.ArrivalTimeMinutes = changeArrivalTimeViewModel.ArrivalTimeMinutes + additionalMinutes;
-                            }
-                        }
-                        // Uses the stored ArrivalTimeMinutes rather than the route estimate set
-                        // just above. The estimate only reaches the stored value if the
-                        // property-changed handler has already saved it to Preferences.
-                        enroll.EstimatedArriveTime = DateTime.UtcNow.AddMinutes(Preferences.Get("ArrivalTimeMinutes", 10));
-                        enroll.ClientSendTime = DateTime.UtcNow;
-                        enroll.Status = "Ilmoittauduin saapuvaksi";
-                        enroll.StatusConst = "ONTHEWAY";
-                        enroll.GroupId = Preferences.Get("MyDefaultStationID", 0);
-                        break;
-                    case "DECLINE_ACTION":
-                        Console.WriteLine("NOTIFICATION DECLINE_ACTION SELECTED!! HandleNotificationAction()");
-                        await App.LogInfo("Sending enrollment from notification " + action, true);
-                        enroll.EstimatedArriveTime = null;
-                        enroll.ClientSendTime = DateTime.UtcNow;
-                        enroll.Status = "Kieltäydyn";
-                        enroll.StatusConst = "REJECTED";
-                        enroll.GroupId = Preferences.Get("MyDefaultStationID", 0);
-                        break;
-                    default:
-                        Console.WriteLine("didn't hit either action.!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
-                        break;
-                }
-                if (action != null && enroll != null)
-                {
-                    // Without a default station there is no group to send to, so the interactive
-                    // SendEnrollment flow is used instead. It resolves the station itself,
-                    // possibly by asking the user.
-                    if (enroll.GroupId == 0)
+                    switch (action)
                     {
-                        await viewmodel.SendEnrollment(enroll.Status);
-                        await App.LogInfo("Sent enrollment from notification: " + enroll.Status, true);
-                        success = true;
+                        case "ACCEPT_ACTION":
+                            Console.WriteLine("NOTIFICATION ACCEPT_ACTION SELECTED!! HandleNotificationAction()");
+                            await App.LogInfo("Sending enrollment from notification " + action, true);
+                            var settingsViewModel = ServiceHelper.GetService<SettingsViewModel>();
+                            if (settingsViewModel.UseAutoRouteEstimation)
+                            {
+                                var stationID = Preferences.Get("MyDefaultStationID", 0);
+                                var myStation = viewmodel.MyStations.Where((s) => s.Id == stationID).FirstOrDefault();
+                                if (myStation != null)
+                                {
+                                    ChangeArrivalTimeViewModel changeArrivalTimeViewModel = ServiceHelper.GetService<ChangeArrivalTimeViewModel>();
+                                    changeArrivalTimeViewModel.MyStation = myStation;
+                                    await changeArrivalTimeViewModel.GetRouteToStationFromApiCommand.ExecuteAsync(null);
+                                    var additionalMinutes = Preferences.Get("AdditionalArriveMinutes", 0);
+                                    viewmodel.ArrivalTimeMinutes = changeArrivalTimeViewModel.ArrivalTimeMinutes + additionalMinutes;
+                                }
+                            }
+                            // Uses the stored ArrivalTimeMinutes rather than the route estimate set
+                            // just above. The estimate only reaches the stored value if the
+                            // property-changed handler has already saved it to Preferences.
+                            enroll.EstimatedArriveTime = DateTime.UtcNow.AddMinutes(Preferences.Get("ArrivalTimeMinutes", 10));
+                            enroll.ClientSendTime = DateTime.UtcNow;
+                            enroll.Status = "Ilmoittauduin saapuvaksi";
+                            enroll.StatusConst = "ONTHEWAY";
+                            enroll.GroupId = Preferences.Get("MyDefaultStationID", 0);
+                            break;
+                        case "DECLINE_ACTION":
+                            Console.WriteLine("NOTIFICATION DECLINE_ACTION SELECTED!! HandleNotificationAction()");
+                            await App.LogInfo("Sending enrollment from notification " + action, true);
+                            enroll.EstimatedArriveTime = null;
+                            enroll.ClientSendTime = DateTime.UtcNow;
+                            enroll.Status = "Kieltäydyn";
+                            enroll.StatusConst = "REJECTED";
+                            enroll.GroupId = Preferences.Get("MyDefaultStationID", 0);
+                            break;
+                        default:
+                            Console.WriteLine("didn't hit either action.!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
+                            break;
                     }
-                    else
+                    if (action != null && enroll != null)
                     {
-                        // Taken here, not by the caller, as SendEnrollment above takes it itself.
-                        await semaphoreSlim.WaitAsync();
-                        try
+                        // Without a default station there is no group to send to, so the interactive
+                        // SendEnrollment flow is used instead. It resolves the station itself,
+                        // possibly by asking the user.
+                        if (enroll.GroupId == 0)
                         {
-                            if (enroll.Id != 0)
-                            {
-                                success = await apiservice.EnrollmentEndpoint.UpdateEnrollment(enroll);
-                            }
-                            else
-                            {
-                                enroll = await apiservice.EnrollmentEndpoint.InsertEnrollment(enroll);
-                                success = true;
-                            }
-                            viewmodel.MyEnrollment = enroll;
+                            await viewmodel.SendEnrollment(enroll.Status);
+                            await App.LogInfo("Sent enrollment from notification: " + enroll.Status, true);
+                            success = true;
                         }
-                        finally
+                        else
                         {
-                            semaphoreSlim.Release();
+                            // Taken here, not by the caller, as SendEnrollment above takes it itself.
+                            await semaphoreSlim.WaitAsync();
+                            try
+                            {
+                                if (enroll.Id != 0)
+                                {
+                                    success = await apiservice.EnrollmentEndpoint.UpdateEnrollment(enroll);
+                                }
+                                else
+                                {
+                                    enroll = await apiservice.EnrollmentEndpoint.InsertEnrollment(enroll);
+                                    success = true;
+                                }
+                                viewmodel.MyEnrollment = enroll;
+                            }
+                            finally
+                            {
+                                semaphoreSlim.Release();
+                            }
                         }
                     }
                 }
-                viewmodel.IsBusy = false;
+                finally
+                {
+                    viewmodel.IsBusy = false;
+                }
             }
             else
             {
@@ -1344,12 +1350,22 @@ namespace QualaRen.ViewModels
                         return;
                     }
                     var myStation = MyStations.Where((s) => s.Name.Equals(selectedStationName)).FirstOrDefault();
+                    if (myStation == null)
+                    {
+                        await Shell.Current.DisplayAlert(Strings.StationInfoIsMissing, Strings.YouHaveNoStationsContactSupport, "Ok");
+                        return;
+                    }
                     enroll.GroupId = myStation.Id;
                     Preferences.Set("MyDefaultStationID", myStation.Id);
                 }
                 else if (activestations.Count == 1)
                 {
                     var myStation = MyStations.Where((s) => s.Name.Equals(activestations.First())).FirstOrDefault();
+                    if (myStation == null)
+                    {
+                        await Shell.Current.DisplayAlert(Strings.StationInfoIsMissing, Strings.YouHaveNoStationsContactSupport, "Ok");
+                        return;
+                    }
                     enroll.GroupId = myStation.Id;
                 }
                 else
@@ -1610,7 +1626,10 @@ namespace QualaRen.ViewModels
             else if (activestations.Count == 1)
             {
                 myStation = MyStations.Where((s) => s.Name.Equals(activestations.First())).FirstOrDefault();
-                Preferences.Set("MyDefaultStationID", myStation.Id);
+                if (myStation != null)
+                {
+                    Preferences.Set("MyDefaultStationID", myStation.Id);
+                }
             }
             else
             {

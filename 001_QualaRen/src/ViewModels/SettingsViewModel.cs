@@ -288,10 +288,12 @@ namespace QualaRen.ViewModels
         /// <summary>
         /// Syncs the unavailability period with the server. It does nothing offline or when the API
         /// is not connected, although the values are already saved in Preferences by the caller.
-        /// Any exception is logged and not rethrown.
+        /// Any exception is logged and not rethrown. Calls run one at a time, so overlapping changes
+        /// do not each create a new schedule.
         /// </summary>
         public async Task UpdateUnavailableSchedule()
         {
+            await unavailableScheduleSync.WaitAsync();
             try
             {
                 if (connectivity.NetworkAccess == NetworkAccess.Internet && apiService.IsConnected)
@@ -377,7 +379,12 @@ namespace QualaRen.ViewModels
             {
                 await App.LogException(ex, "Error", "", "OK");
             }
+            finally
+            {
+                unavailableScheduleSync.Release();
+            }
         }
+        private readonly SemaphoreSlim unavailableScheduleSync = new(1, 1);
         public void InitializeUnavailableTime()
         {   
             // Restoring saved values must not write them back to Preferences or sync with the

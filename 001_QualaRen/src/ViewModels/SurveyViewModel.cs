@@ -387,17 +387,17 @@ namespace QualaRen.ViewModels
                 // for the whole list.
                 this.MyQuestions = new ObservableCollection<ClientSurveyQuestion>(myQuestions.OrderByDescending(q => q.SurveyTimeForSorting));
             }
-            catch (HttpRequestException ex)
+            catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.BadGateway)
             {
                 // Only a bad gateway, a closed socket or a cancelled task marks the API as
                 // disconnected. RefreshData then returns early until something else sets
-                // IsConnected back.
+                // IsConnected back. Other errors are logged below.
                 if (ex.StatusCode == HttpStatusCode.BadGateway)
                 {
                     this.apiService.IsConnected = false;
                 }
             }
-            catch (WebException webEx)
+            catch (WebException webEx) when (webEx.Message.Contains("Socket closed"))
             {
                 if (webEx.Message.Contains("Socket closed"))
                 {
@@ -493,13 +493,18 @@ namespace QualaRen.ViewModels
                 {
                     var result = await _fileSaver.SaveAsync(attachment.Name, stream, cancellationToken);
                     // Throws when saving fails, and the general catch below logs it. Cancellation
-                    // surfaces as TaskCanceledException and is not logged.
+                    // surfaces as TaskCanceledException or a cancelled FileSaveException and is
+                    // not logged.
                     result.EnsureSuccess();
                 }
             }
             catch (TaskCanceledException)
             {
                 //TaskCanceledException is not an error. It always occures when user is pressing SAVE button
+            }
+            catch (FileSaveException saveFileEDx) when (saveFileEDx.Message.StartsWith("Operation cancelled"))
+            {
+                // Cancelling the save dialog is not an error either.
             }
             catch (Exception ex)
             {

@@ -180,6 +180,14 @@ public class MainActivity : MauiAppCompatActivity
         {
             NotificationManagerCompat.From(Android.App.Application.Context).CancelAll();
 
+            // Before sign-in the action waits in preferences, as in OnCreate, for the UI timer.
+            if (App.user == null)
+            {
+                Preferences.Set("SendEnrollment", intent.Action);
+                Preferences.Set("SendEnrollmentRequestedTime", DateTime.Now);
+                return;
+            }
+
             // Only crew roles send answers. Other roles have their notifications cleared and
             // nothing is sent.
             if (!App.user.Role.Name.Contains(UserInfo.crewRole.Key))
@@ -365,7 +373,7 @@ public class MainActivity : MauiAppCompatActivity
                         // CreateCriticalNotificationChannels read it back on the next start.
                         // Without it they would go back to the built-in id.
                         Preferences.Set("MISSIONS_NOTIFICATION_CHANNEL_ID", ActDataModels.Models.NotificationEvent.MISSIONS_NOTIFICATION_CHANNEL_ID);
-                        var channel = new NotificationChannel(ActDataModels.Models.NotificationEvent.MISSIONS_NOTIFICATION_CHANNEL_ID, Strings.Missions, NotificationImportance.Default);
+                        var channel = new NotificationChannel(ActDataModels.Models.NotificationEvent.MISSIONS_NOTIFICATION_CHANNEL_ID, Strings.Missions, NotificationImportance.Max);
                         AudioAttributes audioAttributes = new AudioAttributes.Builder().SetContentType(AudioContentType.Sonification).SetUsage(AudioUsageKind.Notification).Build();
 
                         channel.SetSound(uri, audioAttributes);

@@ -69,7 +69,7 @@ namespace QualaRen.Platforms.iOS
             var basePrefix = baseDirectory.EndsWith(Path.DirectorySeparatorChar)
                 ? baseDirectory
                 : baseDirectory + Path.DirectorySeparatorChar;
-            if (!resourcePath.StartsWith(basePrefix, StringComparison.Ordinal))
+            if (!resourcePath.StartsWith(basePrefix, StringComparison.Ordinal) || !File.Exists(resourcePath))
             {
                 urlSchemeTask.DidFailWithError(new NSError(NSError.NSUrlErrorDomain, (int)NSUrlError.FileDoesNotExist));
                 return;
@@ -79,12 +79,12 @@ namespace QualaRen.Platforms.iOS
             using (StreamReader sr = new StreamReader(resourcePath))
             {
                 content = new NSString(sr.ReadToEnd());
-                expectedLength = content.Length;
+                expectedLength = content.Encode(NSStringEncoding.UTF8).Length;
             }
 
             var respUrl = new NSUrl(url.AbsoluteString);
 #pragma warning disable CA1422 // Validate platform compatibility
-            var response = new NSUrlResponse(respUrl, UTType.UTF8PlainText.ToString(), expectedLength, "utf-8");
+            var response = new NSUrlResponse(respUrl, UTType.CreateFromExtension(Path.GetExtension(resourcePath).TrimStart('.'))?.PreferredMimeType ?? "text/plain", expectedLength, "utf-8");
 #pragma warning restore CA1422 // Validate platform compatibility
             // WebKit expects the response, then the data, then DidFinish, in that order.
             urlSchemeTask.DidReceiveResponse(response);

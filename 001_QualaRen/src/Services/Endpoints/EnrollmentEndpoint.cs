@@ -10,7 +10,8 @@ namespace QualaRen.Services.Endpoints
     {
         /// <summary>
         /// Posts a new enrollment and returns the server's copy. A 400 is thrown with the first
-        /// estimated-arrival-time error text from the response body.
+        /// estimated-arrival-time error text from the response body, or with the response when
+        /// it has none.
         /// </summary>
         internal async Task<EnrollmentDto> InsertEnrollment(EnrollmentDto enroll)
         {
@@ -32,7 +33,7 @@ namespace QualaRen.Services.Endpoints
                 {
                     var x = await responseMessage.Content.ReadAsStringAsync();
                     var y = JsonConvert.DeserializeObject<EnrollmentError>(x);
-                    throw new HttpRequestException(y.errors.enrollmentestimatedarriveTimeerrors[0], null, responseMessage.StatusCode);
+                    throw new HttpRequestException(y?.errors?.enrollmentestimatedarriveTimeerrors?.FirstOrDefault() ?? responseMessage.ToString(), null, responseMessage.StatusCode);
                 }
                 else
                 {
@@ -59,7 +60,7 @@ namespace QualaRen.Services.Endpoints
                 {
                     var x = await responseMessage.Content.ReadAsStringAsync();
                     var y = JsonConvert.DeserializeObject<EnrollmentError>(x);
-                    throw new HttpRequestException(y.errors.enrollmentestimatedarriveTimeerrors[0], null, responseMessage.StatusCode);
+                    throw new HttpRequestException(y?.errors?.enrollmentestimatedarriveTimeerrors?.FirstOrDefault() ?? responseMessage.ToString(), null, responseMessage.StatusCode);
                 }
                 else
                 {

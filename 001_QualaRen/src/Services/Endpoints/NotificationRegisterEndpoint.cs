@@ -29,8 +29,7 @@ namespace QualaRen.Services.Endpoints
                     id = Guid.NewGuid().ToString();
                     Preferences.Set("my_deviceId", id);
                 }
-                // Tags are copied into the DTO before the unit branch writes the user's name, so
-                // the sent tags stay "test".
+                // The DTO holds this array itself, so the unit branch's name tag is sent.
                 var notificationTags = new string[] { "test" };
 
                 var deviceRegistration = new DeviceRegistrationDto
@@ -39,7 +38,7 @@ namespace QualaRen.Services.Endpoints
                     Handle = regId, //this is DeviceToken what is received from FCM/Notification Hubs
                     Platform = "fcm",  //set fcm also to ios and windows, andorid uses same api end point now
                     DeviceInfo = AppInfo.Version.ToString(),
-                    Tags = notificationTags.ToArray(),
+                    Tags = notificationTags,
                 };
 
                 // Unit users need a default unit; without it the method returns NotFound and
@@ -123,8 +122,7 @@ namespace QualaRen.Services.Endpoints
                 using var jsonContent = JsonContent.Create(deviceRegistration);
                 string jc = await jsonContent.ReadAsStringAsync();
                 jsonContent.Headers.ContentLength = jc.Length;
-                // This response is not disposed, unlike the register call.
-                HttpResponseMessage response = await APIService.GetHttpClient().PostAsync(postUri, jsonContent);
+                using HttpResponseMessage response = await APIService.GetHttpClient().PostAsync(postUri, jsonContent);
                 if (response.IsSuccessStatusCode)
                     return response.StatusCode;
 

@@ -39,7 +39,10 @@ namespace QualaRen.Platforms.Android.Services
         int ArriveTimeEstimation_NOTIFICATION_ID = 2;
         String ArriveTimeEstimation_NOTIFICATION_CHANNEL_NAME = "Saapumisajan arviointi";
         private AndroidX.Core.App.NotificationCompat.Builder notification;
-        private void startForegroundService()
+        // Cancelled by the stop action or when the worker loop ends; a start makes a new worker
+        // only then, so one loop runs at a time.
+        CancellationTokenSource ArriveTimeEstimationStop;
+        private async void startForegroundService()
         {
             global::Android.App.NotificationManager notificationMnaManager = null;
             if (GetSystemService(Context.NotificationService) is global::Android.App.NotificationManager manager)
@@ -51,17 +54,6 @@ namespace QualaRen.Platforms.Android.Services
             {
                 createNotificationChannel(notificationMnaManager);
             }
-
-            // CheckPermissions is not awaited, so the worker thread and StartForeground below run
-            // while permission prompts may still be pending.
-            this.CheckPermissions();
-
-            // The worker thread is started before the notification builder is assigned below, so
-            // the loop may reach the notification before it exists; the loop's outer catch only
-            // logs such a failure.
-            ThreadArriveTimeEstimation = new Thread(ArriveTimeEstimationSender);
-            ThreadArriveTimeEstimation.Name = "ArriveTimeEstimation";
-            ThreadArriveTimeEstimation.Start();
 
             notification = new AndroidX.Core.App.NotificationCompat.Builder(this, ArriveTimeEstimation_NOTIFICATION_CHANNEL_ID);
             notification.SetAutoCancel(false);
@@ -77,7 +69,25 @@ namespace QualaRen.Platforms.Android.Services
                 // StartForeground must follow the channel creation above on API 26 and later,
                 // since the builder refers to that channel id.
                 StartForeground(ArriveTimeEstimation_NOTIFICATION_ID, notification.Build());
-           
+
+            // The foreground start above comes first, as the platform requires it soon after the
+            // start command; the permission prompts may take the user's time.
+            try
+            {
+                await this.CheckPermissions();
+            }
+            catch (System.Exception ex)
+            {
+                await App.LogException(ex, "Error", "", "OK");
+            }
+
+            if (ArriveTimeEstimationStop == null || ArriveTimeEstimationStop.IsCancellationRequested)
+            {
+                var stop = ArriveTimeEstimationStop = new CancellationTokenSource();
+                ThreadArriveTimeEstimation = new Thread(() => ArriveTimeEstimationSender(stop));
+                ThreadArriveTimeEstimation.Name = "ArriveTimeEstimation";
+                ThreadArriveTimeEstimation.Start();
+            }
         }
 
         private void createNotificationChannel(global::Android.App.NotificationManager notificationMnaManager)
@@ -111,6 +121,7 @@ namespace QualaRen.Platforms.Android.Services
             }
             else if (intent?.Action == "STOP_SERVICE")
             {
+                ArriveTimeEstimationStop?.Cancel();
                 StopForeground(StopForegroundFlags.Remove);
                 StopSelfResult(startId);
             }
@@ -157,11 +168,11 @@ namespace QualaRen.Platforms.Android.Services
         }
 
         /// <summary>
-        /// Endless polling loop on a dedicated thread. Each pass waits the configured interval,
-        /// then posts one location-and-route job to the main thread. It exits only when the user is
-        /// signed out, and those exits mark the notification auto-cancelable.
+        /// Polling loop on a dedicated thread. Each pass waits the configured interval, then posts
+        /// one location-and-route job to the main thread. It exits when the service is stopped or
+        /// the user is signed out, and the sign-out exits mark the notification auto-cancelable.
         /// </summary>
-        public async void ArriveTimeEstimationSender()
+        public async void ArriveTimeEstimationSender(CancellationTokenSource stop)
         {
 
             try
@@ -172,7 +183,7 @@ namespace QualaRen.Platforms.Android.Services
                 // Starting delay of 10 s, used until the server config replaces it below.
                 int interval = 1000 * 10; //delay in between
 
-                while (true) //endless loop
+                while (!stop.IsCancellationRequested)
                 {
                     try
                     {
@@ -218,18 +229,17 @@ namespace QualaRen.Platforms.Android.Services
                         var apiservice = ServiceHelper.GetService<APIService>();
                         if (apiservice != null)
                         {
-                            // Poll interval in seconds, with "60" as the default. If parsing fails
-                            // TryParse leaves 0, which gives a 0 ms interval and a tight loop;
-                            // "60" gives 60000 ms.
+                            // Poll interval in seconds, with "60" as the default, also for a value
+                            // that does not parse; "60" gives 60000 ms.
                             var IntervalSetting = apiservice.ConfigEndpoint.GetConfigValueByName("MauiAppPollIntervalInSeconds", "60");
                             int messagingChannelId;
-                            int.TryParse(IntervalSetting, out messagingChannelId);
+                            if (!int.TryParse(IntervalSetting, out messagingChannelId)) messagingChannelId = 60;
                             interval = messagingChannelId * 1000;
                         }
 
                         // The delay comes before the network and auth checks, so the first
                         // estimate arrives one full interval after start.
-                        await Task.Delay(interval);
+                        await Task.Delay(interval, stop.Token);
 
 
                         var connectivity = ServiceHelper.GetService<IConnectivity>();
@@ -473,6 +483,10 @@ namespace QualaRen.Platforms.Android.Services
             {
 
                 Console.WriteLine("error in ArriveTimeEstimationSENDER " + e.Message);
+            }
+            finally
+            {
+                stop.Cancel();
             }
 
         }

@@ -33,6 +33,9 @@ namespace QualaRen.Platforms.Android.Services
         int LOCATIONING_NOTIFICATION_ID = 1;
         String LOCATIONING_NOTIFICATION_CHANNEL_NAME = "Paikanlähetys";
 
+        // Set while the sender loop runs, so a repeated start command starts no second loop.
+        bool isSenderRunning;
+
         private AndroidX.Core.App.NotificationCompat.Builder notification;
         private async void startForegroundService()
         {
@@ -45,13 +48,6 @@ namespace QualaRen.Platforms.Android.Services
             {
                 createNotificationChannel(notificationMnaManager);
             }
-
-            //Startup requires location access permissions and battery optimization settings
-            await this.CheckPermissions();
-
-            ThreadGpsLocationSender = new Thread(GpsLocationSender);
-            ThreadGpsLocationSender.Name = "GPSLocationSender";
-            ThreadGpsLocationSender.Start();
 
             notification = new AndroidX.Core.App.NotificationCompat.Builder(this, LOCATIONING_NOTIFICATION_CHANNEL_ID);
             notification.SetAutoCancel(false);
@@ -74,6 +70,23 @@ namespace QualaRen.Platforms.Android.Services
                 StartForeground(LOCATIONING_NOTIFICATION_ID, notification.Build());
             }
 
+            //Startup requires location access permissions and battery optimization settings
+            try
+            {
+                await this.CheckPermissions();
+            }
+            catch (System.Exception ex)
+            {
+                await App.LogException(ex, "Error", "", "OK");
+            }
+
+            if (!isSenderRunning)
+            {
+                isSenderRunning = true;
+                ThreadGpsLocationSender = new Thread(GpsLocationSender);
+                ThreadGpsLocationSender.Name = "GPSLocationSender";
+                ThreadGpsLocationSender.Start();
+            }
         }
 
         private void createNotificationChannel(global::Android.App.NotificationManager notificationMnaManager)
@@ -95,7 +108,7 @@ namespace QualaRen.Platforms.Android.Services
 
         /// <summary>
         /// Every start command, including a sticky restart with a null intent, calls
-        /// startForegroundService again, and each call starts another sender thread.
+        /// startForegroundService again; a sender thread starts only when none is running.
         /// </summary>
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
@@ -196,10 +209,10 @@ namespace QualaRen.Platforms.Android.Services
                         if (apiservice != null)
                         {
                             // Interval in seconds with a default of "10"; e.g. "10" gives 10000
-                            // ms. An unparsable value gives 0.
+                            // ms. An unparsable value gives the default too.
                             var IntervalSetting = apiservice.ConfigEndpoint.GetConfigValueByName("MauiAppUnitLocationSendingIntervalInSeconds", "10");
                             int messagingChannelId;
-                            int.TryParse(IntervalSetting, out messagingChannelId);
+                            if (!int.TryParse(IntervalSetting, out messagingChannelId)) messagingChannelId = 10;
                             interval = messagingChannelId * 1000;
                         }
 
@@ -363,6 +376,10 @@ namespace QualaRen.Platforms.Android.Services
             {
 
                 Console.WriteLine("error in GPSLOCATIONSENDER " + e.Message);
+            }
+            finally
+            {
+                isSenderRunning = false;
             }
 
         }

@@ -17,6 +17,13 @@ public class FirebaseService : FirebaseMessagingService
 	// parameterless constructor.
 	public FirebaseService() { }
 
+	// Critical notifications whose raised ringer mode and volume are not yet restored, and the
+	// settings from before the first of them, which the last restore puts back.
+	static readonly object raisedLock = new();
+	static int raisedNotifications;
+	static global::Android.Media.RingerMode savedRingMode;
+	static int savedNotificationVolume;
+
 	// Stores the new token and marks it as new so later code can tell it still has to be sent on;
 	// any earlier token is replaced.
 	public override async void OnNewToken(string token)
@@ -164,7 +171,7 @@ public class FirebaseService : FirebaseMessagingService
 				var notificationManager = (global::Android.App.NotificationManager)GetSystemService(NotificationService);
 				var audioManager = (global::Android.Media.AudioManager)GetSystemService(AudioService);
 				// The ringer mode and volume are captured before any change so the delayed task
-				// can restore them.
+				// can restore them; overlapping critical notifications restore the first one's.
 				var originalRingMode = audioManager.RingerMode;
 				var originalNotificationVolume = audioManager.GetStreamVolume(global::Android.Media.Stream.Notification);
 
@@ -172,6 +179,14 @@ public class FirebaseService : FirebaseMessagingService
 				//	See https://developer.android.com/reference/android/media/AudioManager
 				if (isCritical && notificationManager.IsNotificationPolicyAccessGranted)
 				{
+					lock (raisedLock)
+					{
+						if (raisedNotifications++ == 0)
+						{
+							savedRingMode = originalRingMode;
+							savedNotificationVolume = originalNotificationVolume;
+						}
+					}
 					audioManager.RingerMode = global::Android.Media.RingerMode.Normal;
 					int maxNotificationVolume = audioManager.GetStreamMaxVolume(global::Android.Media.Stream.Notification);
 					// Targets 75% of the stream maximum but never lowers the volume: with max 7
@@ -294,14 +309,20 @@ public class FirebaseService : FirebaseMessagingService
 					// sound plays.
 					_ = Task.Run(async () => {
 						var channel = notificationManager.GetNotificationChannel(notificationChannelID);
-						var soundUri = channel.Sound;
-						// Assumes the channel exists and has a sound; a failed duration lookup
-						// falls back to 5000 ms.
+						var soundUri = channel?.Sound;
+						// A missing channel or sound, or a failed duration lookup, falls back to
+						// 5000 ms.
 						int soundDuration = getSoundFileDuration(soundUri);
 						// Delay for the duration of the sound file plus milliseconds additional
 						await Task.Delay(soundDuration + 2000);
-						audioManager.RingerMode = originalRingMode;
-						audioManager.SetStreamVolume(global::Android.Media.Stream.Notification, originalNotificationVolume, 0);
+						lock (raisedLock)
+						{
+							if (--raisedNotifications == 0)
+							{
+								audioManager.RingerMode = savedRingMode;
+								audioManager.SetStreamVolume(global::Android.Media.Stream.Notification, savedNotificationVolume, 0);
+							}
+						}
 					});
 				}
 			}
@@ -316,11 +337,12 @@ public class FirebaseService : FirebaseMessagingService
 		private int getSoundFileDuration(global::Android.Net.Uri soundfileUri) {
 			// Initialize default value in case of failure
 			int soundDuration = 5000;
+			global::Android.Media.MediaMetadataRetriever retriever = null;
 
 			try
 			{
 				// Create a MediaMetadataRetriever
-				global::Android.Media.MediaMetadataRetriever retriever = new global::Android.Media.MediaMetadataRetriever();
+				retriever = new global::Android.Media.MediaMetadataRetriever();
 
 				// Set the data source to the sound file
 				retriever.SetDataSource(this, soundfileUri);
@@ -333,6 +355,10 @@ public class FirebaseService : FirebaseMessagingService
 			}
 			catch (Exception) {
 				// Just use default duration from above
+			}
+			finally
+			{
+				retriever?.Release();
 			}
 
 			return soundDuration;
