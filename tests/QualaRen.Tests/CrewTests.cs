@@ -156,9 +156,17 @@ public class CrewTests : IClassFixture<Backend>
         var (app, vm) = await SignedIn("crew1");
         using var _ = app;
         using var crew2 = await Api.SignIn("crew2");
+        // Connecting again, as RegisterToGroup does while the connection is down, leaves one
+        // connection receiving, so each update arrives once.
+        var hub = app.Get<HubService>();
+        Assert.True(await app.OnUI(() => hub.ConnectSignalR()) && await app.OnUI(() => hub.RegisterToGroup(false)));
+        int schedules = 0;
+        hub.DataUpdateReceived += update => { if (update is UnavailableScheduleCrewMemberDto) Interlocked.Increment(ref schedules); };
         var schedule = new UnavailableScheduleCrewMemberDto { Schedule = new Schedule { Name = "Estynyt", StartTimeUTC = DateTime.UtcNow.AddHours(-1), EndTimeUTC = DateTime.UtcNow.AddHours(5) } };
         var saved = System.Text.Json.JsonDocument.Parse(await (await crew2.Put("/UnavailableSchedule", schedule)).Content.ReadAsStringAsync()).RootElement;
         await app.Until(() => Station(vm, 10).EnrollmentNumbers.RejectedNames.Contains("Liisa Korhonen (EA) (Estynyt)"));
+        await Task.Delay(1000);
+        Assert.Equal(1, schedules);
 
         await crew2.Delete($"/UnavailableSchedule/{saved.GetProperty("id").GetInt32()}");
         await app.Until(() => !Station(vm, 10).EnrollmentNumbers.RejectedNames.Any(n => n.StartsWith("Liisa")));

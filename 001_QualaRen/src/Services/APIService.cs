@@ -37,9 +37,9 @@ namespace QualaRen.Services
         }
 
         /// <summary>
-        /// Returns the one shared client. The bearer header is set from the current MSAL result
-        /// when the token has changed, so a renewed token is used. With no token, the header set
-        /// earlier is left unchanged.
+        /// Returns the one shared client. The bearer header is set again from the current MSAL
+        /// result on each call, so a renewed token is used. With no token, the header set earlier
+        /// is left unchanged.
         /// </summary>
         public static HttpClient GetHttpClient()
         {
@@ -54,9 +54,8 @@ namespace QualaRen.Services
                 string accessToken = MAUI.MSALClient.PublicClientSingleton.Instance.MSALClientHelper.AuthResult.AccessToken;
                 var idToken = MAUI.MSALClient.PublicClientSingleton.Instance.MSALClientHelper.AuthResult.IdToken;
 
-                if (httpClient.DefaultRequestHeaders.Authorization?.Parameter != accessToken)
-                    httpClient.DefaultRequestHeaders.Authorization =
-                        new AuthenticationHeaderValue("Bearer", accessToken);
+                httpClient.DefaultRequestHeaders.Authorization =
+                    new AuthenticationHeaderValue("Bearer", accessToken);
             }
 
             return httpClient;
