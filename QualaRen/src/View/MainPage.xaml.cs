@@ -46,8 +46,6 @@ namespace QualaRen.View
             settingsViewModel.PropertyChanged += SettingsViewModel_PropertyChanged;
 
             WeakReferenceMessenger.Default.Register<PushNotificationReceived>(this, (r, m) => {
-                var value = m.Value;
-
                 NavigateToPage();
             });
 
@@ -270,9 +268,6 @@ namespace QualaRen.View
 
         private void expanderAsemalla_ExpandedChanged(object sender, CommunityToolkit.Maui.Core.ExpandedChangedEventArgs e)
         {
-            // Unused. The cast still throws if BindingContext is not a MainPageViewModel.
-            var tc = (MainPageViewModel)this.BindingContext;
-
             CommunityToolkit.Maui.Views.Expander expander = (CommunityToolkit.Maui.Views.Expander)sender;
 
             // Only expanders bound to a Station are tracked. Any other binding context is ignored.
@@ -307,8 +302,6 @@ namespace QualaRen.View
 
         private void expanderMatkalla_ExpandedChanged(object sender, CommunityToolkit.Maui.Core.ExpandedChangedEventArgs e)
         {
-            var tc = (MainPageViewModel)this.BindingContext;
-
             CommunityToolkit.Maui.Views.Expander expander = (CommunityToolkit.Maui.Views.Expander)sender;
 
             if (expander.BindingContext is Station)
@@ -340,8 +333,6 @@ namespace QualaRen.View
 
         private void expanderKieltäytyneet_ExpandedChanged(object sender, CommunityToolkit.Maui.Core.ExpandedChangedEventArgs e)
         {
-            var tc = (MainPageViewModel)this.BindingContext;
-
             CommunityToolkit.Maui.Views.Expander expander = (CommunityToolkit.Maui.Views.Expander)sender;
 
             if (expander.BindingContext is Station)
@@ -832,12 +823,12 @@ namespace QualaRen.View
         /// </summary>
         object LoadMissionTemplate() => new MissionItemView();
 
-        object LoadStationTemplate() => new dc { root = this }.LoadDataTemplate();
+        object LoadStationTemplate() => new StationTemplate { root = this }.LoadDataTemplate();
 
         /// <summary>
         /// Name items of the at-station and declined lists: one line of text each.
         /// </summary>
-        private sealed class dd
+        private sealed class NameItemTemplate
         {
             internal MainPage root;
 
@@ -849,17 +840,17 @@ namespace QualaRen.View
             }
         }
 
-        private sealed class df
+        private sealed class RejectedNameItemTemplate
         {
             internal MainPage root;
 
-            internal object LoadDataTemplate() => new dd { root = root }.LoadDataTemplate();
+            internal object LoadDataTemplate() => new NameItemTemplate { root = root }.LoadDataTemplate();
         }
 
         /// <summary>
         /// Item template showing a crew member who is on the way as a single line of text
         /// </summary>
-        private sealed class de
+        private sealed class OnTheWayItemTemplate
         {
             internal MainPage root;
 
@@ -871,7 +862,7 @@ namespace QualaRen.View
             }
         }
 
-        private sealed partial class dc
+        private sealed partial class StationTemplate
         {
             internal MainPage root;
 
@@ -918,19 +909,19 @@ namespace QualaRen.View
                 grid.Children.Add(CreateStatusSection(nameScope, "expanderAsemalla", 2, "MerlotGreenStatus",
                     "check", "check_dark", "AtStation",
                     "EnrollmentNumbers.AtStation", "EnrollmentNumbers.AtStationNames",
-                    new DataTemplate(new dd { root = root }.LoadDataTemplate),
+                    new DataTemplate(new NameItemTemplate { root = root }.LoadDataTemplate),
                     root.expanderAsemalla_ExpandedChanged, root.expanderAsemalla_Loaded));
 
                 grid.Children.Add(CreateStatusSection(nameScope, "expanderMatkalla", 3, "MerlotYellowStatus",
                     "hourglass", "hourglass_dark", "OnTheWay",
                     "EnrollmentNumbers.OnTheWay", "EnrollmentNumbers.OnTheWayNames",
-                    new DataTemplate(new de { root = root }.LoadDataTemplate),
+                    new DataTemplate(new OnTheWayItemTemplate { root = root }.LoadDataTemplate),
                     root.expanderMatkalla_ExpandedChanged, root.expanderMatkalla_Loaded));
 
                 grid.Children.Add(CreateStatusSection(nameScope, "expanderKieltäytyneet", 4, "MerlotRedReservedStatus",
                     "remove_circle_outline", "remove_circle_outline_dark", "Rejected",
                     "EnrollmentNumbers.Rejected", "EnrollmentNumbers.RejectedNames",
-                    new DataTemplate(new df { root = root }.LoadDataTemplate),
+                    new DataTemplate(new RejectedNameItemTemplate { root = root }.LoadDataTemplate),
                     root.expanderKieltäytyneet_ExpandedChanged, root.expanderKieltäytyneet_Loaded));
 
                 return grid;

@@ -90,18 +90,17 @@ public partial class SurveyPage : ContentPage
     /// </summary>
     private void expanderSurvey_ExpandedChanged(object sender, ExpandedChangedEventArgs e)
     {
-        var vm = (SurveyViewModel) this.BindingContext;
         Expander exp = (Expander)sender;
         if (exp.BindingContext is SurveyQuestion)
         {
-            SurveyQuestion gui = (SurveyQuestion)exp.BindingContext;
-            if (expanderExpandStates.ContainsKey($"{gui.Id}" + "question"))
+            SurveyQuestion question = (SurveyQuestion)exp.BindingContext;
+            if (expanderExpandStates.ContainsKey($"{question.Id}" + "question"))
             {
-                expanderExpandStates[$"{gui.Id}" + "question"] = exp.IsExpanded;
+                expanderExpandStates[$"{question.Id}" + "question"] = exp.IsExpanded;
             }
             else
             {
-                expanderExpandStates.Add($"{gui.Id}" + "question", exp.IsExpanded);
+                expanderExpandStates.Add($"{question.Id}" + "question", exp.IsExpanded);
             }
         }
     }
@@ -120,10 +119,10 @@ public partial class SurveyPage : ContentPage
         Expander exp = (Expander)sender;
         if (exp.BindingContext is SurveyQuestion)
         {
-            SurveyQuestion gui = (SurveyQuestion)exp.BindingContext;
-            if (expanderExpandStates.ContainsKey($"{gui.Id}" + "question"))
+            SurveyQuestion question = (SurveyQuestion)exp.BindingContext;
+            if (expanderExpandStates.ContainsKey($"{question.Id}" + "question"))
             {
-                exp.IsExpanded = expanderExpandStates[$"{gui.Id}" + "question"];
+                exp.IsExpanded = expanderExpandStates[$"{question.Id}" + "question"];
             }
         }
     }
