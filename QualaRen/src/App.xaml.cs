@@ -165,10 +165,10 @@ namespace QualaRen
             {
                 Shell.Current.Items.Remove(ulist);
             }
-            ShellItem? umap = Shell.Current.Items.Where(f => f.Route == "SurveyPage").FirstOrDefault();
-            if (umap != null)
+            ShellItem? usurvey = Shell.Current.Items.Where(f => f.Route == "SurveyPage").FirstOrDefault();
+            if (usurvey != null)
             {
-                Shell.Current.Items.Remove(umap);
+                Shell.Current.Items.Remove(usurvey);
             }
 
             ShellItem? usettings = Shell.Current.Items.Where(f => f.Route == "SettingsPage").FirstOrDefault();

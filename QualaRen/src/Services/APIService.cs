@@ -52,7 +52,6 @@ namespace QualaRen.Services
                 MAUI.MSALClient.PublicClientSingleton.Instance.MSALClientHelper.AuthResult.AccessToken != null)
             {
                 string accessToken = MAUI.MSALClient.PublicClientSingleton.Instance.MSALClientHelper.AuthResult.AccessToken;
-                var idToken = MAUI.MSALClient.PublicClientSingleton.Instance.MSALClientHelper.AuthResult.IdToken;
 
                 httpClient.DefaultRequestHeaders.Authorization =
                     new AuthenticationHeaderValue("Bearer", accessToken);

@@ -39,7 +39,6 @@ namespace QualaRen.Services
                 public bool Verify(string? hostname, ISSLSession? session)
                 {
                     bool verified = HttpsURLConnection.DefaultHostnameVerifier.Verify(hostname, session);
-                    verified = HttpsURLConnection.DefaultHostnameVerifier.Verify(hostname, session);
                     if (verified is false)
                     {
                         if (hostname == "10.0.2.2" && session.PeerPrincipal?.Name == "CN=localhost")

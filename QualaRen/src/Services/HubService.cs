@@ -390,8 +390,7 @@ namespace QualaRen.Services
                     // Without internet the attempt is not counted in retryCount.
                     if (_connectivity.NetworkAccess != NetworkAccess.Internet)
                     {
-                        var next = TimeSpan.FromSeconds(15);
-                        return next;
+                        return TimeSpan.FromSeconds(15);
                     }
                 }
                 retryCount++;
@@ -402,12 +401,11 @@ namespace QualaRen.Services
                     // itself; it is not awaited here, as that stop waits for this reconnect loop.
                     if (httpException.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        var _hubService = ServiceHelper.GetService<HubService>();
-                        _ = _hubService.ConnectSignalR();
+                        var hubService = ServiceHelper.GetService<HubService>();
+                        _ = hubService.ConnectSignalR();
                     }
                 }
-                TimeSpan nextTry = TimeSpan.FromSeconds(10);
-                return nextTry;
+                return TimeSpan.FromSeconds(10);
             }
         }
     }

@@ -141,8 +141,7 @@ public partial class LoginViewModel : BaseViewModel
         // access is missing.
         if (!notificationManager.IsNotificationPolicyAccessGranted)
         {
-            var ok = Strings.Settings;
-            var result = await Shell.Current.DisplayAlert(Strings.NeedsPermission, Strings.PermissionTextForBypassDoNotDisturb, ok, Strings.Cancel);
+            var result = await Shell.Current.DisplayAlert(Strings.NeedsPermission, Strings.PermissionTextForBypassDoNotDisturb, Strings.Settings, Strings.Cancel);
             if (result)
             {
                 var intent = new Android.Content.Intent(Android.Provider.Settings.ActionNotificationPolicyAccessSettings);

@@ -6,7 +6,6 @@ using Microsoft.Identity.Client;
 using MAUI.MSALClient;
 using QualaRen.Models;
 using Newtonsoft.Json;
-using System.Diagnostics;
 using System.Net;
 using CommunityToolkit.Mvvm.ComponentModel;
 using QualaRen.Converters;
@@ -132,15 +131,14 @@ namespace QualaRen.ViewModels
         {
             try
             {
-                var sw = Stopwatch.StartNew();
                 // A group-mission deletion removes only this station group's link to the mission.
                 // The mission itself is dropped only once none of its group links are left.
                 if (arg1.ToLower().Equals("GroupMission deleted".ToLower()))
                 {
-                    NameVersionContent tmp = JsonConvert.DeserializeObject<NameVersionContent>(arg2);
-                    if (tmp != null && tmp.Name == nameof(GroupMission))
+                    NameVersionContent nameVersionContent = JsonConvert.DeserializeObject<NameVersionContent>(arg2);
+                    if (nameVersionContent != null && nameVersionContent.Name == nameof(GroupMission))
                     {
-                        var deletedGroupMission = JsonConvert.DeserializeObject<GroupMission>(tmp.Content);
+                        var deletedGroupMission = JsonConvert.DeserializeObject<GroupMission>(nameVersionContent.Content);
                         var missionToUpdate = this.Missions.Where(m => m.Id == deletedGroupMission.MissionId).FirstOrDefault();
                         var gmTodelete = missionToUpdate?.GroupMissions.Where(gm => gm.GroupId == deletedGroupMission.GroupId && gm.MissionId == deletedGroupMission.MissionId).FirstOrDefault();
                         if (gmTodelete != null)
@@ -187,8 +185,6 @@ namespace QualaRen.ViewModels
                         RemoveUnavailableScheduleByID(deletedID);
                     }
                 }
-                sw.Stop();
-                var eT = sw.ElapsedMilliseconds;
             }
             catch (Exception ex)
             {
@@ -203,10 +199,10 @@ namespace QualaRen.ViewModels
                 for (int i = station.Enrollments.Count - 1; i >= 0; i--)
                 {
                     var enrollment = station.Enrollments[i];
-                    var UCCm = enrollment.CrewMember.UnavailableSchedules.Where(us => us.Id == deletedID).FirstOrDefault();
-                    if (UCCm != null)
+                    var unavailableSchedule = enrollment.CrewMember.UnavailableSchedules.Where(us => us.Id == deletedID).FirstOrDefault();
+                    if (unavailableSchedule != null)
                     {
-                        enrollment.CrewMember.UnavailableSchedules.Remove(UCCm);
+                        enrollment.CrewMember.UnavailableSchedules.Remove(unavailableSchedule);
                         if (enrollment.StatusConst.Equals("UNAVAILABLE"))
                         {
                             station.Enrollments.RemoveAt(i);
@@ -264,7 +260,6 @@ namespace QualaRen.ViewModels
         {
             try
             {
-                var sw = Stopwatch.StartNew();
 
                 Shell.Current.Dispatcher.Dispatch(async () =>
                 {
@@ -401,12 +396,10 @@ namespace QualaRen.ViewModels
                             entList.AddRange(gm.Group.Entities);
                         }
 
-                        string ss = string.Empty;
                         // AlarmedUnits lists only units whose own GroupId is one of this member's
                         // stations. Example: a mission for stations 1 and 2, with member stations
                         // {1}, shows only station 1's unit names, comma-separated.
-                        ss = string.Join(",", entList.Where(e => e.GroupId.HasValue && myStationIds.Contains(e.GroupId.Value)).Select(x => x.Name));
-                        mission.AlarmedUnits = ss;
+                        mission.AlarmedUnits = string.Join(",", entList.Where(e => e.GroupId.HasValue && myStationIds.Contains(e.GroupId.Value)).Select(x => x.Name));
 
                         // Replacing at the same index keeps the mission's position in the list. A
                         // mission not seen before is appended. Both branches also update the
@@ -481,8 +474,6 @@ namespace QualaRen.ViewModels
                         }
                     }
                 });
-                sw.Stop();
-                var eT = sw.ElapsedMilliseconds;
             }
             catch (Exception ex)
             {
@@ -661,8 +652,8 @@ namespace QualaRen.ViewModels
                 if (!this.isRegisteringProcessOn)
                 {
                     this.isRegisteringProcessOn = true;
-                    string tt = Preferences.Get("DeviceToken", string.Empty);
-                    this.IsDeviceTokenNullOrEmpty = string.IsNullOrEmpty(tt);
+                    string deviceToken = Preferences.Get("DeviceToken", string.Empty);
+                    this.IsDeviceTokenNullOrEmpty = string.IsNullOrEmpty(deviceToken);
                     DateTime dtFcmReceived;
                     if (DateTime.TryParse(Preferences.Get("FcmReceived", null), out dtFcmReceived))
                     {
@@ -671,9 +662,9 @@ namespace QualaRen.ViewModels
                         // once the last confirmed time is more than 5 minutes old. Example:
                         // confirmed at 10:00 UTC, so the next update happens at the first tick
                         // after 10:05.
-                        if (!string.IsNullOrEmpty(tt) && dtFcmReceived.AddMinutes(5) < DateTime.UtcNow)
+                        if (!string.IsNullOrEmpty(deviceToken) && dtFcmReceived.AddMinutes(5) < DateTime.UtcNow)
                         {
-                            var resp = await this.apiService.NotificationRegisterEndpoint.UpdateRegistrationAsync(tt);
+                            var resp = await this.apiService.NotificationRegisterEndpoint.UpdateRegistrationAsync(deviceToken);
                             if (resp == HttpStatusCode.OK)
                             {
                                 Preferences.Set("FcmReceived", DateTime.UtcNow.ToString("u"));
@@ -685,7 +676,7 @@ namespace QualaRen.ViewModels
                         // No confirmation has been recorded yet. Registration happens only for a
                         // token marked new, and a unit-role user must already have a default unit
                         // chosen (DefaultUnitID not -1).
-                        var isNew = bool.TryParse(Preferences.Get("IsTokenNew", null), out bool value) && !string.IsNullOrEmpty(tt) && value ? true : false;
+                        var isNew = bool.TryParse(Preferences.Get("IsTokenNew", null), out bool value) && !string.IsNullOrEmpty(deviceToken) && value ? true : false;
                         if (isNew)
                         {
                             int previousDefaultUnitID = -1;
@@ -697,7 +688,7 @@ namespace QualaRen.ViewModels
                             {
                                 if (App.user != null)
                                 {
-                                    var resp = await this.apiService.NotificationRegisterEndpoint.UpdateRegistrationAsync(tt);
+                                    var resp = await this.apiService.NotificationRegisterEndpoint.UpdateRegistrationAsync(deviceToken);
                                     if (resp == HttpStatusCode.OK)
                                     {
                                         Preferences.Set("FcmReceived", DateTime.UtcNow.ToString("u"));
@@ -937,10 +928,10 @@ namespace QualaRen.ViewModels
         {
             if (e.PropertyName == nameof(MyStations))
             {
-                var act = ServiceHelper.GetService<UserProfileViewModel>();
-                if (act != null)
+                var userProfileViewModel = ServiceHelper.GetService<UserProfileViewModel>();
+                if (userProfileViewModel != null)
                 {
-                    act.MyStations = MyStations;
+                    userProfileViewModel.MyStations = MyStations;
                 }
             }
             else if (e.PropertyName == nameof(ArrivalTimeMinutes))
@@ -1095,9 +1086,9 @@ namespace QualaRen.ViewModels
                 }
 
             }
-            catch (TaskCanceledException ct)
+            catch (TaskCanceledException tce)
             {
-                await App.LogException(ct, "Error!", "Unable to get station data", null);
+                await App.LogException(tce, "Error!", "Unable to get station data", null);
             }
             catch (Exception ex)
             {
@@ -1181,7 +1172,6 @@ namespace QualaRen.ViewModels
         {
             try
             {
-                var swOverall = Stopwatch.StartNew();
                 IsRefreshing = true;
                 ObservableCollection<Station> myStationsTemp = new ObservableCollection<Station>();
                 lock (this.MyStations)
@@ -1193,8 +1183,6 @@ namespace QualaRen.ViewModels
                     }
                 }
                 MyStations = myStationsTemp;
-                swOverall.Stop();
-                var eT = swOverall.ElapsedMilliseconds;
             }
             catch (Exception ex)
             {
@@ -1429,9 +1417,9 @@ namespace QualaRen.ViewModels
                 {
                     try
                     {
-                        EnrollmentDto ct = await this.apiService.EnrollmentEndpoint.InsertEnrollment(enroll);
-                        MyEnrollment = ct;
-                        enroll.Id = ct.Id;
+                        EnrollmentDto insertedEnrollment = await this.apiService.EnrollmentEndpoint.InsertEnrollment(enroll);
+                        MyEnrollment = insertedEnrollment;
+                        enroll.Id = insertedEnrollment.Id;
                         success = true;
                     }
                     catch (Exception ex)
@@ -1504,8 +1492,8 @@ namespace QualaRen.ViewModels
                     {
                         if (st.Id == enroll.GroupId)
                         {
-                            var end = st.Enrollments.Where(e => e.Id == enroll.Id || e.CrewMemberId == CrewMember.Id).FirstOrDefault();
-                            if (end == null)
+                            var existingEnrollment = st.Enrollments.Where(e => e.Id == enroll.Id || e.CrewMemberId == CrewMember.Id).FirstOrDefault();
+                            if (existingEnrollment == null)
                             {
                                 st.Enrollments.Add(new Enrollment()
                                 {
@@ -1521,13 +1509,13 @@ namespace QualaRen.ViewModels
                             }
                             else
                             {
-                                var endtimetik = end.ClientSendTime.Value.Ticks;
+                                var endtimetik = existingEnrollment.ClientSendTime.Value.Ticks;
                                 var enrolltimetik = enroll.ClientSendTime.Value.Ticks;
-                                end.Status = enroll.Status;
-                                end.ClientSendTime = enroll.ClientSendTime;
-                                end.CrewMember = this.CrewMember;
-                                end.GroupId = enroll.GroupId;
-                                end.Group = st;
+                                existingEnrollment.Status = enroll.Status;
+                                existingEnrollment.ClientSendTime = enroll.ClientSendTime;
+                                existingEnrollment.CrewMember = this.CrewMember;
+                                existingEnrollment.GroupId = enroll.GroupId;
+                                existingEnrollment.Group = st;
                                 break;
                             }
                         }

@@ -157,15 +157,11 @@ namespace QualaRen.ViewModels
             else if (e.PropertyName == "UnavailableTimeStartDate")
             {
                 Preferences.Set("UnavailableTimeStartDate", UnavailableTimeStartDate.Ticks);
-                // Reads back the value just stored.
-                var startDate = new DateTime(Preferences.Get("UnavailableTimeStartDate", DateTime.Now.Ticks));
                 await UpdateUnavailableSchedule();
             }
             else if (e.PropertyName == "UnavailableTimeEndDate")
             {
                 Preferences.Set("UnavailableTimeEndDate", UnavailableTimeEndDate.Ticks);
-                // Reads back the value just stored.
-                var endDate = new DateTime(Preferences.Get("UnavailableTimeEndDate", DateTime.Now.Ticks));
                 await UpdateUnavailableSchedule();
             }
             else if (e.PropertyName == "UnavailableTimeStartTime")

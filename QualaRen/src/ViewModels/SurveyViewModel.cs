@@ -260,11 +260,11 @@ namespace QualaRen.ViewModels
                     // instead of storing a second one for the same crew member.
                     answerItem.Id = question.MyAnswer.Id;
 
-                    var updateSuccessResult = await apiService.SurveyEndpoint.UpdateAnswer(answerItem);
+                    await apiService.SurveyEndpoint.UpdateAnswer(answerItem);
                 }
                 else
                 {
-                    var newAnswerResult = await apiService.SurveyEndpoint.InsertAnswer(answerItem);
+                    await apiService.SurveyEndpoint.InsertAnswer(answerItem);
                 }
                 // After sending, the list is reloaded so MyAnswer, the counts and the closed state
                 // match the server. Before its first line, RefreshData returns early without
@@ -353,7 +353,7 @@ namespace QualaRen.ViewModels
                                 if (surveyQuestion.MyAnswer != null)
                                 {
                                     //Have to get answer type from OptionsList to bind answers to answer options in UI
-                                    var answerType = ((SurveyQuestionDto)surveyQuestion).AnswerOptionItemsList.Where(ao => ao.Answer == surveyQuestion.MyAnswer.Answer).FirstOrDefault();
+                                    var answerType = surveyQuestion.AnswerOptionItemsList.Where(ao => ao.Answer == surveyQuestion.MyAnswer.Answer).FirstOrDefault();
                                     if (answerType != null)
                                     {
                                         answerType.IsSelected = true;
@@ -443,12 +443,12 @@ namespace QualaRen.ViewModels
                 var title = Strings.FileOpen;
                 await Launcher.Default.OpenAsync(new OpenFileRequest(title, new ReadOnlyFile(filePath)));
             }
-            catch (FileSaveException saveFileEDx)
+            catch (FileSaveException saveFileEx)
             {
                 // Cancelling the picker is not logged. Any other save failure is logged.
-                if (!saveFileEDx.Message.StartsWith("Operation cancelled"))
+                if (!saveFileEx.Message.StartsWith("Operation cancelled"))
                 {
-                    await App.LogException(saveFileEDx, $"Error saving attachment id {attachment.Id}, SurveyQuestionId: {attachment.SurveyQuestionId}","", "OK");
+                    await App.LogException(saveFileEx, $"Error saving attachment id {attachment.Id}, SurveyQuestionId: {attachment.SurveyQuestionId}","", "OK");
                 }
             }
             catch (Exception ex)
@@ -502,7 +502,7 @@ namespace QualaRen.ViewModels
             {
                 //TaskCanceledException is not an error. It always occures when user is pressing SAVE button
             }
-            catch (FileSaveException saveFileEDx) when (saveFileEDx.Message.StartsWith("Operation cancelled"))
+            catch (FileSaveException saveFileEx) when (saveFileEx.Message.StartsWith("Operation cancelled"))
             {
                 // Cancelling the save dialog is not an error either.
             }

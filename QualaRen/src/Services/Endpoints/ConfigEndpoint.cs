@@ -14,14 +14,10 @@ namespace QualaRen.Services.Endpoints
         public List<ConfigDto> configs = new List<ConfigDto>();
         public ConfigEndpoint()
         {
-            var confd = new ConfigDto() { Name = "MauiAppPollIntervalInSeconds", Value = "60" };
-            var confc = new ConfigDto() { Name = "AzureMapSubscriptionKey", Value = "YOUR_AZURE_MAPS_SUBSCRIPTION_KEY" };
-            var confe = new ConfigDto() { Name = "MauiAppUnitLocationSendingIntervalInSeconds", Value = "10" };
-            var conff = new ConfigDto() { Name = "MauiAppShowErrorMessages", Value = "false" };
-            configs.Add(confd);
-            configs.Add(confc);
-            configs.Add(confe);
-            configs.Add(conff);
+            configs.Add(new ConfigDto() { Name = "MauiAppPollIntervalInSeconds", Value = "60" });
+            configs.Add(new ConfigDto() { Name = "AzureMapSubscriptionKey", Value = "YOUR_AZURE_MAPS_SUBSCRIPTION_KEY" });
+            configs.Add(new ConfigDto() { Name = "MauiAppUnitLocationSendingIntervalInSeconds", Value = "10" });
+            configs.Add(new ConfigDto() { Name = "MauiAppShowErrorMessages", Value = "false" });
         }
         /// <summary>
         /// Returns the first entry with the name, or defaultValue when none matches.

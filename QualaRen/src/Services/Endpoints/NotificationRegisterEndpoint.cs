@@ -47,8 +47,7 @@ namespace QualaRen.Services.Endpoints
                 {
                     notificationTags[0] = App.user.Name;    //username ' s message
                     deviceRegistration.Role = UserInfo.unitRole.Value;
-                    int r = -1;
-                    deviceRegistration.UnitID = Preferences.Get("DefaultUnitID", r);
+                    deviceRegistration.UnitID = Preferences.Get("DefaultUnitID", -1);
                     if (deviceRegistration.UnitID == -1)
                         return HttpStatusCode.NotFound; //"Choose default department first, if you want to use notification service";
                 }

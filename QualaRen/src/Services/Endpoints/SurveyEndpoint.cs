@@ -139,15 +139,15 @@ namespace QualaRen.Services.Endpoints
                 List<SurveyAnswer> result = new List<SurveyAnswer>();
 
                 // Copies each transfer object field by field into the model type the callers use.
-                foreach(var answre in resultDto)
+                foreach(var answerDto in resultDto)
                 {
                     SurveyAnswer answer = new SurveyAnswer
                     {
-                        Answer = answre.Answer,
-                        AnswererCrewMemberId = answre.AnswererCrewMemberId,
-                        AnswerSendedUtc = answre.AnswerSendedUtc,
-                        Id = answre.Id,
-                        QuestionId = answre.QuestionId
+                        Answer = answerDto.Answer,
+                        AnswererCrewMemberId = answerDto.AnswererCrewMemberId,
+                        AnswerSendedUtc = answerDto.AnswerSendedUtc,
+                        Id = answerDto.Id,
+                        QuestionId = answerDto.QuestionId
                     };
                     result.Add(answer);
                 }
