@@ -28,7 +28,7 @@ namespace QualaRen;
 [Activity(Theme = "@style/Maui.SplashTheme", MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density)]
 public class MainActivity : MauiAppCompatActivity
 {
-    public static int REQUEST_P0STNOTIFICATIONS = 10023;
+    public static int REQUEST_POSTNOTIFICATIONS = 10023;
     public static int REQUEST_DONOTDISTURB_BYPASS = 11111;
 
     static string _deviceToken;
@@ -86,7 +86,7 @@ public class MainActivity : MauiAppCompatActivity
         CreateNotificationChannel();
 
         // POST_NOTIFICATIONS is a runtime permission only from API 33.
-        if ((int)Build.VERSION.SdkInt >= 33 && !CheckPermissionGranted(Manifest.Permission.PostNotifications))
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu && !CheckPermissionGranted(Manifest.Permission.PostNotifications))
         {
             RequestPostNotificationsPermission();
         }
@@ -174,7 +174,6 @@ public class MainActivity : MauiAppCompatActivity
     private async Task HandleNotificationAction(Intent intent)
     {
         MainPageViewModel mainPageViewModel = ServiceHelper.GetService<MainPageViewModel>();
-        bool semaphoreAcquired = false;
 
         try
         {
@@ -209,10 +208,6 @@ public class MainActivity : MauiAppCompatActivity
         finally
         {
             mainPageViewModel.IsBusy = false;
-            if (semaphoreAcquired)
-            {
-                MainPageViewModel.semaphoreSlim.Release();
-            }
         }
     }
 
@@ -272,11 +267,11 @@ public class MainActivity : MauiAppCompatActivity
     {
         if (ActivityCompat.ShouldShowRequestPermissionRationale(this, Manifest.Permission.PostNotifications))
         {
-            ActivityCompat.RequestPermissions(this, requestPermission, REQUEST_P0STNOTIFICATIONS);
+            ActivityCompat.RequestPermissions(this, requestPermission, REQUEST_POSTNOTIFICATIONS);
         }
         else
         {
-            ActivityCompat.RequestPermissions(this, requestPermission, REQUEST_P0STNOTIFICATIONS);
+            ActivityCompat.RequestPermissions(this, requestPermission, REQUEST_POSTNOTIFICATIONS);
         }
     }
 
@@ -477,7 +472,7 @@ public class MainActivity : MauiAppCompatActivity
 
             // Channels that bypass do not disturb are made only when policy access has been
             // granted. Without the access nothing is created here.
-            if (((NotificationManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NotificationService)).IsNotificationPolicyAccessGranted)
+            if (notificationManager.IsNotificationPolicyAccessGranted)
             {
                 SettingsViewModel settingsViewModel = ServiceHelper.GetService<SettingsViewModel>();
                 NotificationChannel channel = notificationManager.GetNotificationChannel(ActDataModels.Models.NotificationEvent.MISSIONS_NOTIFICATION_CHANNEL_ID);

@@ -44,15 +44,15 @@ namespace QualaRen.Platforms.Android.Services
         CancellationTokenSource ArriveTimeEstimationStop;
         private async void startForegroundService()
         {
-            global::Android.App.NotificationManager notificationMnaManager = null;
+            global::Android.App.NotificationManager notificationManager = null;
             if (GetSystemService(Context.NotificationService) is global::Android.App.NotificationManager manager)
             {
-                notificationMnaManager = manager;
+                notificationManager = manager;
             }
          
             if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.O)
             {
-                createNotificationChannel(notificationMnaManager);
+                createNotificationChannel(notificationManager);
             }
 
             notification = new AndroidX.Core.App.NotificationCompat.Builder(this, ArriveTimeEstimation_NOTIFICATION_CHANNEL_ID);
@@ -90,14 +90,14 @@ namespace QualaRen.Platforms.Android.Services
             }
         }
 
-        private void createNotificationChannel(global::Android.App.NotificationManager notificationMnaManager)
+        private void createNotificationChannel(global::Android.App.NotificationManager notificationManager)
         {
             // Channels exist only from API 26; below that the builder's channel id is ignored.
             if (OperatingSystem.IsAndroidVersionAtLeast(26))
             {
                 var channel = new global::Android.App.NotificationChannel(ArriveTimeEstimation_NOTIFICATION_CHANNEL_ID, ArriveTimeEstimation_NOTIFICATION_CHANNEL_NAME, NotificationImportance.Low);
 
-                notificationMnaManager.CreateNotificationChannel(channel);
+                notificationManager.CreateNotificationChannel(channel);
             }
         }
 
@@ -151,9 +151,7 @@ namespace QualaRen.Platforms.Android.Services
                 status = await Permissions.RequestAsync<Permissions.LocationAlways>();
             }
 
-            PermissionStatus backgroundOptimizationPermissionStatus;
-            var status2 = await Permissions.CheckStatusAsync<Permissions.Battery>();
-            backgroundOptimizationPermissionStatus = status2;
+            PermissionStatus backgroundOptimizationPermissionStatus = await Permissions.CheckStatusAsync<Permissions.Battery>();
 
             if (backgroundOptimizationPermissionStatus != PermissionStatus.Granted)
             {
@@ -213,9 +211,8 @@ namespace QualaRen.Platforms.Android.Services
 #pragma warning restore CA1416 // Validate platform compatibility
 
 
-                        var statusLocationAlways = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
+                        var permissionGranted = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
 #pragma warning restore CA1416 // Validate platform compatibility
-                        var permissionGranted = statusLocationAlways;
 
                         // Without "Always" location the service keeps polling every interval
                         // instead of stopping, so a later grant takes effect.
@@ -232,9 +229,9 @@ namespace QualaRen.Platforms.Android.Services
                             // Poll interval in seconds, with "60" as the default, also for a value
                             // that does not parse; "60" gives 60000 ms.
                             var IntervalSetting = apiservice.ConfigEndpoint.GetConfigValueByName("MauiAppPollIntervalInSeconds", "60");
-                            int messagingChannelId;
-                            if (!int.TryParse(IntervalSetting, out messagingChannelId)) messagingChannelId = 60;
-                            interval = messagingChannelId * 1000;
+                            int intervalSeconds;
+                            if (!int.TryParse(IntervalSetting, out intervalSeconds)) intervalSeconds = 60;
+                            interval = intervalSeconds * 1000;
                         }
 
                         // The delay comes before the network and auth checks, so the first
@@ -352,8 +349,7 @@ namespace QualaRen.Platforms.Android.Services
                                                 }
 
                                                 var result = await response.Content.ReadAsStringAsync();
-                                                string saapumisresponsu = result;
-                                                if (saapumisresponsu == string.Empty)
+                                                if (result == string.Empty)
                                                 {
                                                     return;
                                                 }
@@ -361,9 +357,9 @@ namespace QualaRen.Platforms.Android.Services
                                                 // The summary DTO supplies the travel time. If
                                                 // TravelTimeDuration is null, the cast to int below
                                                 // throws and the catch block handles it.
-                                                ActDataModels.Models.RouteDirectionsSummaryDto resultObj3 = Newtonsoft.Json.JsonConvert.DeserializeObject<ActDataModels.Models.RouteDirectionsSummaryDto>(saapumisresponsu);
+                                                ActDataModels.Models.RouteDirectionsSummaryDto summary = Newtonsoft.Json.JsonConvert.DeserializeObject<ActDataModels.Models.RouteDirectionsSummaryDto>(result);
 
-                                                var ArrivalTimeMinutes = resultObj3.Routes[0].Summary.TravelTimeDuration?.TotalMinutes;
+                                                var ArrivalTimeMinutes = summary.Routes[0].Summary.TravelTimeDuration?.TotalMinutes;
 
                                                 // Truncates toward zero, e.g. 12.9 minutes becomes
                                                 // 12.
@@ -379,8 +375,7 @@ namespace QualaRen.Platforms.Android.Services
 
                                                     if (responseAddress.IsSuccessStatusCode)
                                                     {
-                                                        var result3 = await responseAddress.Content.ReadAsStringAsync();
-                                                        string getAddressResult = result3;
+                                                        var getAddressResult = await responseAddress.Content.ReadAsStringAsync();
                                                         ActDataModels.Models.ReverseSearchAddressResultDto resultObj = Newtonsoft.Json.JsonConvert.DeserializeObject<ActDataModels.Models.ReverseSearchAddressResultDto>(getAddressResult);
 
                                                         if (resultObj != null)

@@ -39,14 +39,14 @@ namespace QualaRen.Platforms.Android.Services
         private AndroidX.Core.App.NotificationCompat.Builder notification;
         private async void startForegroundService()
         {
-            global::Android.App.NotificationManager notificationMnaManager = null;
+            global::Android.App.NotificationManager notificationManager = null;
             if (GetSystemService(Context.NotificationService) is global::Android.App.NotificationManager manager)
             {
-                notificationMnaManager = manager;
+                notificationManager = manager;
             }
             if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.O)
             {
-                createNotificationChannel(notificationMnaManager);
+                createNotificationChannel(notificationManager);
             }
 
             notification = new AndroidX.Core.App.NotificationCompat.Builder(this, LOCATIONING_NOTIFICATION_CHANNEL_ID);
@@ -89,13 +89,13 @@ namespace QualaRen.Platforms.Android.Services
             }
         }
 
-        private void createNotificationChannel(global::Android.App.NotificationManager notificationMnaManager)
+        private void createNotificationChannel(global::Android.App.NotificationManager notificationManager)
         {
             if (OperatingSystem.IsAndroidVersionAtLeast(26))
             {
                 var channel = new global::Android.App.NotificationChannel(LOCATIONING_NOTIFICATION_CHANNEL_ID, LOCATIONING_NOTIFICATION_CHANNEL_NAME, NotificationImportance.Low);
 
-                notificationMnaManager.CreateNotificationChannel(channel);
+                notificationManager.CreateNotificationChannel(channel);
             }
         }
 
@@ -133,9 +133,7 @@ namespace QualaRen.Platforms.Android.Services
                 status = await Permissions.RequestAsync<Permissions.LocationAlways>();
             }
 
-            PermissionStatus backgroundOptimizationPermissionStatus;
-            var status2 = await Permissions.CheckStatusAsync<Permissions.Battery>();
-            backgroundOptimizationPermissionStatus = status2;
+            PermissionStatus backgroundOptimizationPermissionStatus = await Permissions.CheckStatusAsync<Permissions.Battery>();
 
             if (backgroundOptimizationPermissionStatus != PermissionStatus.Granted)
             {
@@ -148,8 +146,8 @@ namespace QualaRen.Platforms.Android.Services
                 status = await Permissions.RequestAsync<Permissions.Battery>();
             }
 
-            global::Android.Content.PM.Permission permissionFine = AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, global::Android.Manifest.Permission.AccessCoarseLocation);
-            global::Android.Content.PM.Permission permissionCoarse = AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, global::Android.Manifest.Permission.AccessFineLocation);
+            global::Android.Content.PM.Permission permissionCoarse = AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, global::Android.Manifest.Permission.AccessCoarseLocation);
+            global::Android.Content.PM.Permission permissionFine = AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, global::Android.Manifest.Permission.AccessFineLocation);
             if (OperatingSystem.IsAndroidVersionAtLeast(34))
             {
                 global::Android.Content.PM.Permission permissionBackgroundFine = AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, global::Android.Manifest.Permission.AccessBackgroundLocation);
@@ -194,9 +192,8 @@ namespace QualaRen.Platforms.Android.Services
 #pragma warning restore CA1416 // Validate platform compatibility
 
 
-                        var statusLocationAlways = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
+                        var permissionGranted = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
 #pragma warning restore CA1416 // Validate platform compatibility
-                        var permissionGranted = statusLocationAlways;
 
                         if (permissionGranted != PermissionStatus.Granted)
                         {
@@ -211,9 +208,9 @@ namespace QualaRen.Platforms.Android.Services
                             // Interval in seconds with a default of "10"; e.g. "10" gives 10000
                             // ms. An unparsable value gives the default too.
                             var IntervalSetting = apiservice.ConfigEndpoint.GetConfigValueByName("MauiAppUnitLocationSendingIntervalInSeconds", "10");
-                            int messagingChannelId;
-                            if (!int.TryParse(IntervalSetting, out messagingChannelId)) messagingChannelId = 10;
-                            interval = messagingChannelId * 1000;
+                            int intervalSeconds;
+                            if (!int.TryParse(IntervalSetting, out intervalSeconds)) intervalSeconds = 10;
+                            interval = intervalSeconds * 1000;
                         }
 
                         await Task.Delay(interval);

@@ -108,11 +108,11 @@ public class FirebaseService : FirebaseMessagingService
 		}
 	}
 
-	// Treats importance 200 as foreground as well as the Foreground constant.
+	// Treats a visible process as foreground as well.
 	public bool foregrounded() {
 		global::Android.App.ActivityManager.RunningAppProcessInfo RunningAppProcessInfo = new global::Android.App.ActivityManager.RunningAppProcessInfo();
 		global::Android.App.ActivityManager.GetMyMemoryState(RunningAppProcessInfo);
-		return (RunningAppProcessInfo.Importance == global::Android.App.Importance.Foreground || (int)RunningAppProcessInfo.Importance == 200);
+		return (RunningAppProcessInfo.Importance == global::Android.App.Importance.Foreground || RunningAppProcessInfo.Importance == global::Android.App.Importance.Visible);
 	}
 
 		// Builds and posts one notification from the data payload; a notification object, when
@@ -197,7 +197,7 @@ public class FirebaseService : FirebaseMessagingService
 
 				// From API 31 a PendingIntent must state mutability, so Mutable is added only
 				// there.
-				var pendingIntentFlags = (int)global::Android.OS.Build.VERSION.SdkInt >= 31 ? global::Android.App.PendingIntentFlags.Mutable | global::Android.App.PendingIntentFlags.UpdateCurrent | global::Android.App.PendingIntentFlags.OneShot : global::Android.App.PendingIntentFlags.UpdateCurrent | global::Android.App.PendingIntentFlags.OneShot;
+				var pendingIntentFlags = global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.S ? global::Android.App.PendingIntentFlags.Mutable | global::Android.App.PendingIntentFlags.UpdateCurrent | global::Android.App.PendingIntentFlags.OneShot : global::Android.App.PendingIntentFlags.UpdateCurrent | global::Android.App.PendingIntentFlags.OneShot;
 
 				if (objectType == "Mission")
 				{
