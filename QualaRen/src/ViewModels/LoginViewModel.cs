@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using System.Net.Http.Json;
 using MAUI.MSALClient;
 using QualaRen.Helpers;
-using static QualaRen.View.MainPage;
 
 namespace QualaRen.ViewModels;
 
